@@ -217,7 +217,7 @@ namespace pdComp.Integration
                 var entity = GetProperty<Vehicle>(record, "Entity");
                 if (entity != null && entity.Exists())
                 {
-                    _vehicles?.Tag(entity, isCalloutInterfaceVehicle: true);
+                    _vehicles?.Tag(entity, calloutInterfaceAlpr: true);
                     // The record's own plate is preferred over the live entity's plate. A snapshot
                     // is taken only when that plate has an active BOLO.
                     var plate0 = GetString(record, "LicensePlate") ?? entity.LicensePlate;
@@ -248,14 +248,14 @@ namespace pdComp.Integration
                     data.HasActiveBolos = data.HasActiveBolos || isFlagged;
                     if (isFlagged && string.IsNullOrWhiteSpace(data.BoloSummary))
                         data.BoloSummary = "Active BOLO";
-                    _vehicles?.MarkRecord(data, isCalloutInterfaceVehicle: true);
+                    _vehicles?.MarkRecord(data, calloutInterfaceAlpr: true);
                     _callContext?.AddPlateCheck(data, source);
                 }
                 else
                 {
                     // Without a plate nothing can be converted, so the plate string (possibly
                     // "Unknown") is marked instead.
-                    _vehicles?.MarkPlate(plate, isCalloutInterfaceVehicle: true);
+                    _vehicles?.MarkPlate(plate, calloutInterfaceAlpr: true);
                 }
 
                 AddActivity("ALPR", plate, PlateStatus(record, entity, owner), source, isBolo: isFlagged,

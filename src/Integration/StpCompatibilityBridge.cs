@@ -643,7 +643,7 @@ namespace pdComp.Integration
 
             try
             {
-                foreach (Ped p in World.GetAllPeds())
+                foreach (Ped p in Rage.World.GetAllPeds())
                 {
                     // The comparison uses squared distance against 45² = 2025, which avoids a
                     // square root per ped.
@@ -662,7 +662,7 @@ namespace pdComp.Integration
 
             // Occupants are found by scanning all world peds and comparing vehicle handles, so the
             // cost grows with the ped count.
-            foreach (Ped p in World.GetAllPeds())
+            foreach (Ped p in Rage.World.GetAllPeds())
             {
                 if (p == null || !p.Exists()) continue;
                 Vehicle v = VehicleFromPed(p);

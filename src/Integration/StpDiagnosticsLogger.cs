@@ -266,7 +266,7 @@ namespace pdComp.Integration
 
             try
             {
-                foreach (var p in World.GetAllPeds())
+                foreach (var p in Rage.World.GetAllPeds())
                 {
                     // Only existing entities count toward scanned; a seen entity still counts but
                     // is not logged again.
@@ -310,7 +310,7 @@ namespace pdComp.Integration
 
             try
             {
-                foreach (var v in World.GetAllVehicles())
+                foreach (var v in Rage.World.GetAllVehicles())
                 {
                     if (!Exists(v)) continue;
                     scanned++;

@@ -258,7 +258,7 @@ namespace pdComp.Tracking {
 
             // Scans every world vehicle rather than the tagged set; this cost grows with world
             // traffic, not with how many vehicles are tagged.
-            foreach (var veh in World.GetAllVehicles()) {
+            foreach (var veh in Rage.World.GetAllVehicles()) {
                 if (!veh.Exists() || !IsTagged(veh)) continue;
                 float dist = Vector3.DistanceSquared(position, veh.Position);
                 if (dist < best) {

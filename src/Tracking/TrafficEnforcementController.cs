@@ -790,7 +790,7 @@ namespace pdComp.Tracking
                     // "No registration" maps to Missing, and anything else to Expired. This
                     // matches the detail strings built in GeneratedAlprEvaluation.
                     record.RegistrationStatus = evaluation.Detail.IndexOf("No ", StringComparison.OrdinalIgnoreCase) >= 0
-                        ? Data.Models.DocumentStatus.Missing
+                        ? Data.Models.DocumentStatus.None
                         : Data.Models.DocumentStatus.Expired;
                     break;
                 case AlprAlertKind.Stolen:
@@ -820,7 +820,7 @@ namespace pdComp.Tracking
                 if (evaluation.Kind == AlprAlertKind.Registration)
                 {
                     var status = evaluation.Detail.IndexOf("No ", StringComparison.OrdinalIgnoreCase) >= 0
-                        ? Data.Models.DocumentStatus.Missing
+                        ? Data.Models.DocumentStatus.None
                         : Data.Models.DocumentStatus.Expired;
                     // An expired registration is given an expiry date one month before today
                     // (UTC).
@@ -1081,7 +1081,7 @@ namespace pdComp.Tracking
                 var sightPoint = GetVehicleSightPoint(target);
                 // All trace flags are set and only the patrol car is ignored, so the car's own
                 // body never blocks the line.
-                var hit = World.TraceLine(origin, sightPoint, unchecked((TraceFlags)(-1)), new[] { (Entity)patrolVehicle });
+                var hit = Rage.World.TraceLine(origin, sightPoint, unchecked((TraceFlags)(-1)), new[] { (Entity)patrolVehicle });
                 if (!hit.Hit)
                 {
                     return true;

@@ -85,7 +85,7 @@ namespace pdComp.Tracking
             // gets materialized.
             Vehicle ignored = player != null && player.Exists() && player.IsInAnyVehicle(false) ? player.CurrentVehicle : null;
 
-            foreach (var vehicle in World.GetAllVehicles())
+            foreach (var vehicle in Rage.World.GetAllVehicles())
             {
                 if (vehicle == null || !vehicle.Exists()) continue;
                 if (ignored != null && ignored.Exists() && vehicle.Handle == ignored.Handle) continue;

@@ -30,7 +30,7 @@ namespace pdComp.UI.Overlay
             {
                 // The game world clock is read only here. Any failure switches the rest of the
                 // session to the real clock.
-                Cache(World.DateTime);
+                Cache(Rage.World.DateTime);
             }
             catch (Exception ex)
             {

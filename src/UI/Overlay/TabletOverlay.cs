@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using Rage;
+using Graphics = Rage.Graphics;
 using SysPath = System.IO.Path;
 using SysTimeSpan = System.TimeSpan;
 
@@ -179,7 +180,7 @@ namespace pdComp.UI.Overlay
         {
             // The theme is set on every tick and again in OnFrame, so a DarkMode change applies on
             // the next frame whichever of the two runs first.
-            OverlayTheme.Mode = _config != null && _config.DarkMode ? ThemeMode.Dark : ThemeMode.Light;
+            OverlayTheme.Mode = _config != null && _config.DarkMode ? ThemeMode.IosDark : ThemeMode.IosLight;
             ClockService.Tick(_config);
             // While the native keyboard is up, neither the overlay nor the active page gets ticked
             // or sees input.
@@ -448,7 +449,7 @@ namespace pdComp.UI.Overlay
             // TickOnce.
             if (TextInputPrompt.IsNativeInputActive) return;
 
-            OverlayTheme.Mode = _config != null && _config.DarkMode ? ThemeMode.Dark : ThemeMode.Light;
+            OverlayTheme.Mode = _config != null && _config.DarkMode ? ThemeMode.IosDark : ThemeMode.IosLight;
 
             try
             {

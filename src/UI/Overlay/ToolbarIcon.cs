@@ -27,5 +27,7 @@ namespace pdComp.UI.Overlay
         Eye,
         Phone,
         Help,
+        /// <summary>Returns from a sub-view (charge catalog) to the form it was opened from.</summary>
+        Back,
     }
 }

@@ -553,6 +553,9 @@ namespace pdComp.UI.Overlay
                 case ToolbarIcon.Help:
                     DrawHelpIcon(g, r, accent, ink);
                     break;
+                case ToolbarIcon.Back:
+                    DrawBackIcon(g, r, accent);
+                    break;
             }
         }
 
@@ -702,6 +705,17 @@ namespace pdComp.UI.Overlay
             OverlayUI.DrawDiagonal(g, x0 + dx * 0.35f, y0 + dy * 0.35f, x0 + dx * 0.92f, y0 + dy * 0.92f, thickness, body);
             OverlayUI.DrawDiagonal(g, x0 + dx * 0.22f, y0 + dy * 0.22f, x0 + dx * 0.35f, y0 + dy * 0.35f, thickness, Color.FromArgb(255, 200, 200, 200));
             OverlayUI.DrawDiagonal(g, x0, y0, x0 + dx * 0.22f, y0 + dy * 0.22f, thickness, ink);
+        }
+
+        /// <summary>A left-pointing arrow: the shaft plus two diagonals meeting at the tip, so it reads as "back" beside the Add plus.</summary>
+        private static void DrawBackIcon(Graphics g, RectangleF r, Color color)
+        {
+            float inset = OverlayTheme.S(3f);
+            float thickness = Math.Max(OverlayTheme.S(2f), 2f);
+            float cy = r.Y + r.Height / 2;
+            OverlayUI.FillMasked(g, new RectangleF(r.X + inset, cy - thickness / 2, r.Width - inset * 2, thickness), color);
+            OverlayUI.DrawDiagonal(g, r.X + inset, cy, r.X + r.Width / 2, r.Y + inset, thickness, color);
+            OverlayUI.DrawDiagonal(g, r.X + inset, cy, r.X + r.Width / 2, r.Bottom - inset, thickness, color);
         }
 
         private static void DrawPlusIcon(Graphics g, RectangleF r, Color color)

@@ -487,7 +487,7 @@ namespace pdComp.UI.Overlay.Pages
             DrawSection(g, x1, y, "DISPOSITION", viewport);
             y += OverlayTheme.S(20f);
             y = DrawWrappedSplitLine(g, x1, r.Right - OverlayTheme.S(14f), y, "Case outcome",
-                c.Outcome == CaseOutcome.Pending ? "PENDING" : c.Outcome.ToString().ToUpperInvariant(),
+                c.Outcome == CaseOutcome.Unknown ? "PENDING" : c.Outcome.ToString().ToUpperInvariant(),
                 ColorForOutcome(c.Outcome), viewport);
             y = DrawWrappedSplitLine(g, x1, r.Right - OverlayTheme.S(14f), y, "Sentence",
                 string.IsNullOrWhiteSpace(c.Sentence) ? "Pending" : c.Sentence, OverlayTheme.TextSecondary, viewport);
@@ -558,7 +558,7 @@ namespace pdComp.UI.Overlay.Pages
                     string codeLine = d.ChargeCode + "  " + d.Description;
                     if (!string.IsNullOrWhiteSpace(d.EnhancementSummary))
                         codeLine += "  + " + d.EnhancementSummary;
-                    string result = d.Outcome == CaseOutcome.Pending ? "PENDING" : d.Outcome.ToString().ToUpperInvariant();
+                    string result = d.Outcome == CaseOutcome.Unknown ? "PENDING" : d.Outcome.ToString().ToUpperInvariant();
                     string tierLabel = ChargeTerms.PublicClassLabel(d.Tier, d.Severity, d.LegalClass, false);
                     string rightText = string.IsNullOrWhiteSpace(tierLabel) ? result : result + " / " + tierLabel;
                     y = DrawWrappedSplitLine(g, x, right, y, codeLine, rightText, ColorForOutcome(d.Outcome), viewport);
@@ -723,7 +723,7 @@ namespace pdComp.UI.Overlay.Pages
             kvH += DetailGridHeight(detailWidth);
             kvH += OverlayTheme.S(20f);
             kvH += WrappedSplitLineHeight(right, labelOnlyBreak, "Case outcome",
-                c.Outcome == CaseOutcome.Pending ? "PENDING" : c.Outcome.ToString().ToUpperInvariant());
+                c.Outcome == CaseOutcome.Unknown ? "PENDING" : c.Outcome.ToString().ToUpperInvariant());
             kvH += WrappedSplitLineHeight(right, labelOnlyBreak, "Sentence",
                 string.IsNullOrWhiteSpace(c.Sentence) ? "Pending" : c.Sentence);
             kvH += OverlayTheme.S(6f);
@@ -760,7 +760,7 @@ namespace pdComp.UI.Overlay.Pages
                 {
                     string codeLine = d.ChargeCode + "  " + d.Description;
                     if (!string.IsNullOrWhiteSpace(d.EnhancementSummary)) codeLine += "  + " + d.EnhancementSummary;
-                    string result = d.Outcome == CaseOutcome.Pending ? "PENDING" : d.Outcome.ToString().ToUpperInvariant();
+                    string result = d.Outcome == CaseOutcome.Unknown ? "PENDING" : d.Outcome.ToString().ToUpperInvariant();
                     string tierLabel = ChargeTerms.PublicClassLabel(d.Tier, d.Severity, d.LegalClass, false);
                     string rightText = string.IsNullOrWhiteSpace(tierLabel) ? result : result + " / " + tierLabel;
                     h += WrappedSplitLineHeight(0f, right, codeLine, rightText);

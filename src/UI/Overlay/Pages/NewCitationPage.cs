@@ -89,7 +89,7 @@ namespace pdComp.UI.Overlay.Pages
         private void BuildGroups()
         {
             _groups = CatalogGrouping.ByJsonCategoryOrder(
-                _catalog, c => c.Category, defaultCategory: "Other");
+                _catalog, c => c.Category, fallbackCategory: "Other");
             foreach (var (cat, _) in _groups)
                 if (!_expanded.ContainsKey(cat)) _expanded[cat] = false;
         }

@@ -463,7 +463,7 @@ namespace pdComp.UI.Overlay.Pages
                 || r.LicenseStatus == DocumentStatus.Suspended || r.LicenseStatus == DocumentStatus.Revoked
                 || r.LicenseStatus == DocumentStatus.Expired
                 || !string.IsNullOrWhiteSpace(r.AdvisoryText);
-            SoundService.Play(needsAttention ? PdSound.OfficerCaution : PdSound.PedruleCleared);
+            SoundService.Play(needsAttention ? PdSound.Alert : PdSound.LookupHit);
         }
 
         /// <summary>

@@ -340,10 +340,10 @@ namespace pdComp.UI.Overlay.Pages
             float statusH = OverlayTheme.S(22);
             var status = new RectangleF(b.X, b.Bottom - statusH, b.Width, statusH);
             var modeLabel = _mode == Mode.Editor ? "Editing" : (_mode == Mode.Detail ? "Viewing" : "List");
-            Win2kChrome.DrawStatusBar(g, status,
+            Win2kChrome.DrawStatusBar(g, status, new[] {
                 "Mode: " + modeLabel,
                 $"Reports: {_store?.Reports?.Count ?? 0}",
-                ClockService.Now(_config).ToString("HH:mm:ss"));
+                ClockService.Now(_config).ToString("HH:mm:ss") });
 
             var content = new RectangleF(b.X, toolbar.Bottom, b.Width, status.Y - toolbar.Bottom);
 
@@ -766,7 +766,7 @@ namespace pdComp.UI.Overlay.Pages
             var meta = $"{ClockService.Display(report.CreatedAtWall, report.CreatedAt).ToLocalTime():yyyy-MM-dd HH:mm} | {report.Location}";
             // Filed and NotReviewed are left out of the row summary, so only states with a review
             // outcome or pending review add a label.
-            if (!string.IsNullOrWhiteSpace(reviewLabel) && report.ReviewStatus != GeneralReportReviewStatus.NotReviewed && report.ReviewStatus != GeneralReportReviewStatus.Filed)
+            if (!string.IsNullOrWhiteSpace(reviewLabel) && report.ReviewStatus != GeneralReportReviewStatus.None && report.ReviewStatus != GeneralReportReviewStatus.Filed)
                 meta += " | " + reviewLabel;
             OverlayUI.DrawTextMasked(g, OverlayUI.TruncateToWidth(meta, OverlayTheme.FontUI, OverlayTheme.SizeSmall, Math.Max(0, row.Right - subjectX - OverlayTheme.S(12))),
                 OverlayTheme.FontUI,

@@ -224,7 +224,7 @@ namespace pdComp.UI.Overlay.Pages
             if (v == null)
             {
                 // Fall back to searching all world vehicles.
-                foreach (Vehicle wv in World.GetAllVehicles())
+                foreach (Vehicle wv in Rage.World.GetAllVehicles())
                 {
                     // World vehicle handles can refer to entities that have already been deleted,
                     // so each one is checked before its plate is read.
@@ -348,7 +348,7 @@ namespace pdComp.UI.Overlay.Pages
             bool bolo = HasBolo(r);
             if (r.IsStolen || bolo) { SoundService.Play(PdSound.BoloHit); return; }
             bool docProblem = IsDocProblem(r.RegistrationStatus) || IsDocProblem(r.InsuranceStatus);
-            SoundService.Play(docProblem ? PdSound.InvoiceDue : PdSound.Success);
+            SoundService.Play(docProblem ? PdSound.Alert : PdSound.LookupHit);
         }
         /// <summary>
         /// Any status other than the enum default is treated as a problem. Only the default value
@@ -394,7 +394,7 @@ namespace pdComp.UI.Overlay.Pages
             Vehicle v = _vehicles?.FindByPlate(plate);
             if (v != null && v.Exists()) return v;
             if (string.IsNullOrWhiteSpace(plate)) return null;
-            foreach (Vehicle wv in World.GetAllVehicles())
+            foreach (Vehicle wv in Rage.World.GetAllVehicles())
             {
                 if (wv == null || !wv.Exists()) continue;
                 if (string.Equals(wv.LicensePlate?.Trim(), plate.Trim(), StringComparison.OrdinalIgnoreCase)) return wv;

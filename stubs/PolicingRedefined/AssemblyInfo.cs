@@ -1,0 +1,6 @@
+// Stands in for the Policing Redefined add-on's assembly attributes: lets the host example and the
+// tests reach the internal host-facing surface (PrHost, runtime data, inventories).
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("Host")]
+[assembly: InternalsVisibleTo("pdComp.Tests")]
