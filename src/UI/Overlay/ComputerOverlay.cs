@@ -36,11 +36,9 @@ namespace pdComp.UI.Overlay
         /// tablet does.</summary>
         private const float TerminalWidthRatio = 0.965f;
         private const float TerminalHeightRatio = 0.96f;
-        /// <summary>The screen inside the bezel image, as fractions of the image.</summary>
-        private const float ScreenXRatio = 0.045f;
-        private const float ScreenYRatio = 0.06f;
-        private const float ScreenWidthRatio = 0.91f;
-        private const float ScreenHeightRatio = 0.86f;
+        /// <summary>The screen inside a bezel image whose centre is not see-through, as
+        /// fractions of the image; a see-through centre gives the opening itself.</summary>
+        private static readonly RectangleF DefaultScreenSource = new RectangleF(0.045f, 0.06f, 0.91f, 0.86f);
 
         private static readonly Color DesktopTeal = Color.FromArgb(255, 58, 110, 165);
         private static readonly Color DesktopTealDark = Color.FromArgb(255, 22, 38, 58);
@@ -252,11 +250,12 @@ namespace pdComp.UI.Overlay
                 float maxHeight = res.Height * TerminalHeightRatio;
                 if (height > maxHeight) { height = maxHeight; width = height * aspect; }
                 terminal = new RectangleF((res.Width - width) / 2f, (res.Height - height) / 2f, width, height);
+                RectangleF hole = bezel != null && bezel.Opening != RectangleF.Empty ? bezel.Opening : DefaultScreenSource;
                 screen = new RectangleF(
-                    terminal.X + terminal.Width * ScreenXRatio,
-                    terminal.Y + terminal.Height * ScreenYRatio,
-                    terminal.Width * ScreenWidthRatio,
-                    terminal.Height * ScreenHeightRatio);
+                    terminal.X + terminal.Width * hole.X,
+                    terminal.Y + terminal.Height * hole.Y,
+                    terminal.Width * hole.Width,
+                    terminal.Height * hole.Height);
             }
             float taskbarH = OverlayTheme.S(30f);
             return new ComputerLayout
@@ -610,9 +609,10 @@ namespace pdComp.UI.Overlay
                 try
                 {
                     Size size;
-                    using (Image img = Image.FromFile(path)) size = img.Size;
+                    RectangleF opening;
+                    using (var bmp = new Bitmap(path)) { size = bmp.Size; opening = FindOpening(bmp); }
                     Texture texture = Game.CreateTextureFromFile(path);
-                    if (texture != null) art = new Art { Texture = texture, Size = size };
+                    if (texture != null) art = new Art { Texture = texture, Size = size, Opening = opening };
                 }
                 catch (Exception ex)
                 {
@@ -621,6 +621,24 @@ namespace pdComp.UI.Overlay
             }
             lock (_art) _art[relativePath] = art;
             return art;
+        }
+
+        /// <summary>
+        /// The see-through opening around the image's centre, found by walking out from the
+        /// centre along its row and column to the first opaque pixel; empty when the centre is
+        /// opaque. Lets any monitor image place the screen in its own opening.
+        /// </summary>
+        private static RectangleF FindOpening(Bitmap bmp)
+        {
+            int cx = bmp.Width / 2, cy = bmp.Height / 2;
+            if (bmp.Width == 0 || bmp.Height == 0 || bmp.GetPixel(cx, cy).A > 16) return RectangleF.Empty;
+            int left = cx, right = cx, top = cy, bottom = cy;
+            while (left > 0 && bmp.GetPixel(left - 1, cy).A <= 16) left--;
+            while (right < bmp.Width - 1 && bmp.GetPixel(right + 1, cy).A <= 16) right++;
+            while (top > 0 && bmp.GetPixel(cx, top - 1).A <= 16) top--;
+            while (bottom < bmp.Height - 1 && bmp.GetPixel(cx, bottom + 1).A <= 16) bottom++;
+            return new RectangleF(left / (float)bmp.Width, top / (float)bmp.Height,
+                (right - left + 1) / (float)bmp.Width, (bottom - top + 1) / (float)bmp.Height);
         }
 
         private static void SafeCall(Action action, string what)
@@ -633,6 +651,8 @@ namespace pdComp.UI.Overlay
         {
             public Texture Texture;
             public Size Size;
+            /// <summary>See-through screen opening as fractions of the image, or empty.</summary>
+            public RectangleF Opening;
         }
     }
 }

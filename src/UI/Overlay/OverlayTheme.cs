@@ -20,6 +20,7 @@ namespace pdComp.UI.Overlay
 
         private static float _scale = 1f;
         private static int _scaleReadAt = int.MinValue;
+        private static bool _scaleFailureLogged;
 
         public static ThemeMode Mode { get; set; } = ThemeMode.Win2k;
 
@@ -59,7 +60,9 @@ namespace pdComp.UI.Overlay
                     }
                     catch (Exception ex)
                     {
-                        Game.LogTrivial("[pdComp] overlay scale: " + ex.Message);
+                        // Logged once: the read is retried twice a second and keeps the last scale.
+                        if (!_scaleFailureLogged) Game.LogTrivial("[pdComp] overlay scale: " + ex.Message);
+                        _scaleFailureLogged = true;
                     }
                 }
                 return _scale;
