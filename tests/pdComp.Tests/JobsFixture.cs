@@ -35,7 +35,14 @@ namespace pdComp.Tests
             if (stp) Copy(Path.Combine(bin, "addons", "StopThePed.dll"), Path.Combine(Root, "Plugins", "LSPDFR", "StopThePed.dll"));
             if (configIni != null) File.WriteAllText(PluginConfigPath, configIni);
             if (_plugin == null) { _plugin = new Main(); _plugin.Initialize(); }
-            if (goOnDuty) LspdfrHost.SetOnDuty(true);
+            if (goOnDuty) GoOnDuty();
+        }
+
+        /// <summary>Goes on duty and gives the new fibers their first turn, as the game's next frame would.</summary>
+        public static void GoOnDuty()
+        {
+            LspdfrHost.SetOnDuty(true);
+            Rage.Host.RunFrames(1);
         }
 
         public string Root => _folder.Root;
@@ -86,7 +93,9 @@ namespace pdComp.Tests
         /// <summary>Clicks the toolbar button with this label, as drawn by the last Draw.</summary>
         public static void ClickToolbar(IOverlayPage page, string label)
         {
-            ClickAt(page, ((List<Win2kChrome.ToolbarHit>)Field(page, "_toolbarHits")).Single(h => h.Label == label).Bounds);
+            var button = ((List<Win2kChrome.ToolbarHit>)Field(page, "_toolbarHits")).Single(h => h.Label == label);
+            Assert(button.Enabled, label + " is disabled");
+            ClickAt(page, button.Bounds);
         }
 
         /// <summary>Clicks the first entry of a list of hit areas the last Draw left in the page (its rectangle in "Rect" or "Bounds").</summary>
@@ -127,7 +136,6 @@ namespace pdComp.Tests
         public void Dispose()
         {
             LspdfrHost.SetOnDuty(false);
-            lock (Rage.Host.Log) File.AppendAllLines("/tmp/jobslog.txt", new[] { "=====" }.Concat(Rage.Host.Log).Concat(Rage.Host.Notifications)); // DEBUG
             ResetStandIns();
             _folder.Dispose();
         }

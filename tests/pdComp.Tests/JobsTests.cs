@@ -133,10 +133,10 @@ namespace pdComp.Tests
             {
                 var car = RageHost.AddVehicle("BOL0 42", "sultan");
                 LspdfrHost.SetVehicleOwner(car, LspdfrHost.CreatePersona("Owen", "Carr"));
+                PrHost.RunVehicleThroughDispatch(car);
                 var lookup = OnDuty.Page<VehicleLookupPage>();
 
-                RageHost.QueueKeyboardText("BOL0 42");
-                OnDuty.ClickToolbar(lookup, "Find");
+                OnDuty.ClickAt(lookup, ((List<RectangleF>)OnDuty.Field(lookup, "_listRowHits")).Single());
                 Assert.NotNull(Main.Peds.FindRecordByExactName("Owen Carr"));
 
                 OnDuty.ClickToolbar(lookup, "BOLO");
@@ -204,7 +204,7 @@ namespace pdComp.Tests
                          ""Lines"": [{ ""ChargeCode"": ""VC.22350"", ""Description"": ""Unsafe Speed for Conditions"", ""Fine"": 238 }] }]");
                 File.WriteAllText(Path.Combine(store, "cases.json"),
                     @"[{ ""CitationId"": ""11111111-1111-1111-1111-111111111111"", ""SubjectFullName"": ""Sam Poe"", ""FiledAt"": ""2020-01-01T00:00:00Z"" }]");
-                LspdfrHost.SetOnDuty(true);
+                OnDuty.GoOnDuty();
 
                 RageHost.RunFor(5100);
                 Assert.Equal(CaseStatus.Scheduled, Main.Store.Cases[0].Status);
@@ -219,7 +219,7 @@ namespace pdComp.Tests
         [Fact]
         public void AGeneralReportCarriesTheAcceptedCalloutAndIsReviewedLater()
         {
-            using (new OnDuty("[Reports]\nReviewEnabled = true\nReviewMinDelayMinutes = 0.1\nReviewMaxDelayMinutes = 0.1\n"))
+            using (new OnDuty("[Reports]\nReviewEnabled = true\nFeedbackChancePercent = 100\nReviewMinDelayMinutes = 0.1\nReviewMaxDelayMinutes = 0.1\n"))
             {
                 LspdfrHost.AcceptCallout(LspdfrHost.OfferCallout("Shots Fired"));
                 var reports = OnDuty.Page<ReportCenterPage>();
@@ -256,7 +256,7 @@ namespace pdComp.Tests
         [Fact]
         public void TrafficControlTogglesAlprAndRadarAndTheAlprFlagsAStolenCar()
         {
-            using (new OnDuty())
+            using (new OnDuty("[ALPR]\nHitProbability = 100\nStolenVehicleProbability = 100\nRegistrationIssueProbability = 0\nOwnerWantedProbability = 0\n"))
             {
                 var patrol = RageHost.AddVehicle("PD 02", "police", police: true);
                 RageHost.PutIntoVehicle(Rage.Game.LocalPlayer.Character, patrol);
@@ -267,8 +267,9 @@ namespace pdComp.Tests
                 Assert.True(Main.TrafficEnforcement.AlprActive);
                 Assert.True(Main.TrafficEnforcement.RadarActive);
 
-                RageHost.AddVehicle("HOT 123", "sultan", stolen: true, position: patrol.GetOffsetPosition(new Rage.Vector3(0f, 12f, 0f)));
+                RageHost.AddVehicle("HOT 123", "sultan", position: patrol.GetOffsetPosition(new Rage.Vector3(0f, 12f, 0f)));
                 Assert.True(OnDuty.RunUntil(() => OnDuty.Notifications.Any(n => n.Contains("HOT 123"))));
+                Assert.True(Main.Vehicles.FindRecordByPlate("HOT 123").IsStolen);
 
                 OnDuty.Click(page, "_radarHit");
                 Assert.False(Main.TrafficEnforcement.RadarActive);
@@ -284,7 +285,7 @@ namespace pdComp.Tests
                 Directory.CreateDirectory(store);
                 File.WriteAllText(Path.Combine(store, "citations.json"), @"[{ ""SubjectFullName"": ""Cy Tee"", ""Lines"": [] }]");
                 File.WriteAllText(Path.Combine(store, "arrests.json"), @"[{ ""SubjectFullName"": ""Al Rest"", ""Charges"": [] }]");
-                LspdfrHost.SetOnDuty(true);
+                OnDuty.GoOnDuty();
 
                 var history = OnDuty.Page<HistoryPage>();
 
@@ -318,7 +319,7 @@ namespace pdComp.Tests
                 File.WriteAllText(Path.Combine(game.PluginDir, "data", "localization.json"),
                     @"{ ""strings"": { ""vehicle"": { ""no_live_record_for_plate"": ""Kein Eintrag zu '{0}'."" } },
                         ""source"": { ""Pending review"": ""In Pruefung"" } }");
-                LspdfrHost.SetOnDuty(true);
+                OnDuty.GoOnDuty();
 
                 Assert.Equal("Kein Eintrag zu 'XY 1'.", L.Format("vehicle.no_live_record_for_plate", "No live record found for plate '{0}'.", "XY 1"));
                 Assert.Equal("In Pruefung", L.Source("Pending review"));

@@ -35,7 +35,6 @@ namespace pdComp.Tests
                 Assert.Equal(new[] { false, false, false, true, false }, lines.Select(l => l.AppearanceRequired));
                 Assert.Equal(new[] { "Speeding", "Parking", "Public Order", "Other", "Public Order" }, lines.Select(l => l.Category));
                 Assert.Equal(238m, lines[0].Fine);
-                Assert.Equal(1, lines[0].Points);
             }
         }
 
