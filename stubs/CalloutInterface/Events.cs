@@ -3,7 +3,6 @@
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("Host")]
-[assembly: InternalsVisibleTo("pdComp.Tests")]
 
 namespace CalloutInterface.API
 {

@@ -1,11 +1,6 @@
 // Stands in for Callout Interface's CalloutInterfaceAPI.Events: the ped and plate check events pdComp
-// subscribes to by name (CalloutInterfaceBridge), raised here when the host runs a check.
-using System.Runtime.CompilerServices;
+// subscribes to by name (CalloutInterfaceBridge).
 using CalloutInterfaceAPI.Records;
-using Rage;
-
-[assembly: InternalsVisibleTo("Host")]
-[assembly: InternalsVisibleTo("pdComp.Tests")]
 
 namespace CalloutInterfaceAPI
 {
@@ -17,19 +12,5 @@ namespace CalloutInterfaceAPI
     {
         public static event PedCheckEventHandler OnPedCheck;
         public static event PlateCheckEventHandler OnPlateCheck;
-
-        // ---------- host-facing: checks run in Callout Interface ----------
-
-        internal static void RaisePedCheck(PedRecord record, string source) => OnPedCheck?.Invoke(record, source);
-
-        internal static void RaisePlateCheck(VehicleRecord record, string source) => OnPlateCheck?.Invoke(record, source);
-
-        /// <summary>A ped check of a ped in the world, its record taken from the police mod's persona.</summary>
-        internal static void RaisePedCheck(Ped ped, string source = "Callout Interface")
-            => RaisePedCheck(PedRecord.ForPed(ped), source);
-
-        /// <summary>A plate check of a vehicle in the world.</summary>
-        internal static void RaisePlateCheck(Vehicle vehicle, string source = "Callout Interface")
-            => RaisePlateCheck(VehicleRecord.ForVehicle(vehicle), source);
     }
 }

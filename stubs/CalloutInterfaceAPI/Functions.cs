@@ -13,23 +13,11 @@ namespace CalloutInterfaceAPI
         /// <summary>True when Callout Interface itself sits beside this API assembly or is already loaded.</summary>
         public static bool IsCalloutInterfaceAvailable = FindCalloutInterface();
 
-        private static readonly object Gate = new object();
-        private static readonly List<Vehicle> Sent = new List<Vehicle>();
-
-        /// <summary>Puts a vehicle on Callout Interface's plate display.</summary>
+        /// <summary>Puts a vehicle on Callout Interface's plate display (printed here).</summary>
         public static void SendVehicle(Vehicle vehicle)
         {
             if (vehicle == null) return;
-            lock (Gate) Sent.Add(vehicle);
             Game.LogTrivial("[CalloutInterface] Vehicle received: " + (vehicle.LicensePlate ?? "Unknown") + ".");
-        }
-
-        // ---------- host-facing ----------
-
-        /// <summary>Vehicles handed over through SendVehicle, oldest first.</summary>
-        internal static IReadOnlyList<Vehicle> SentVehicles
-        {
-            get { lock (Gate) return Sent.ToList(); }
         }
 
         private static bool FindCalloutInterface()

@@ -42,25 +42,6 @@ namespace CalloutInterfaceAPI.Records
         public WantedInfo WantedInfo { get; internal set; }
         public int Citations { get; internal set; }
         public string Advisory { get; internal set; }
-
-        /// <summary>The check of a ped in the world: what the police mod knows of its persona.</summary>
-        internal static PedRecord ForPed(Ped ped)
-        {
-            Persona persona = ped == null ? null : LSPD_First_Response.Mod.API.Functions.GetPersonaForPed(ped);
-            var record = new PedRecord { Entity = ped, Persona = persona };
-            if (persona != null)
-            {
-                record.First = persona.Forename;
-                record.Last = persona.Surname;
-                record.Birthday = persona.Birthday;
-                record.IsMale = persona.Gender.ToString() == "Male";
-                record.LicenseState = Enum.TryParse(persona.ELicenseState.ToString(), out LicenseState state) ? state : LicenseState.Valid;
-                record.IsWanted = persona.Wanted;
-                record.Citations = persona.Citations;
-                record.Advisory = persona.AdvisoryText;
-            }
-            return record;
-        }
     }
 
     /// <summary>The result of a plate check run in Callout Interface or by its plate reader.</summary>
@@ -80,19 +61,5 @@ namespace CalloutInterfaceAPI.Records
         public bool IsStolen { get; internal set; }
         public bool HasActiveBolos { get; internal set; }
         public string BoloSummary { get; internal set; }
-
-        /// <summary>The check of a vehicle in the world, with the owner's persona when the caller knows it.</summary>
-        internal static VehicleRecord ForVehicle(Vehicle vehicle, Persona owner = null)
-        {
-            return new VehicleRecord
-            {
-                Entity = vehicle,
-                LicensePlate = vehicle?.LicensePlate,
-                Model = vehicle?.Model.Name,
-                IsStolen = vehicle != null && vehicle.IsStolen,
-                OwnerPersona = owner,
-                OwnerType = owner == null ? null : "Registered Owner"
-            };
-        }
     }
 }

@@ -5,4 +5,3 @@ using System.Runtime.CompilerServices;
 [assembly: InternalsVisibleTo("Host")]
 [assembly: InternalsVisibleTo("pdComp.Tests")]
 [assembly: InternalsVisibleTo("CommonDataFramework")]
-[assembly: InternalsVisibleTo("PolicingRedefined")]

@@ -1,6 +1,6 @@
 // Stands in for the police mod's main API (LSPD_First_Response.Mod.API.Functions): the duty state,
 // one persona per ped and an owner per vehicle, the current pull-over and pursuit, callout names and
-// map zones. The state is changed through LspdfrHost.
+// map zones. Duty, personas, owners and pull-overs are changed through LspdfrHost.
 using System;
 using System.Collections.Generic;
 using LSPD_First_Response.Engine.Scripting.Entities;

@@ -1,5 +1,5 @@
 // Stands in for the police mod's own game logic, as the host example and the tests drive it: going
-// on and off duty, naming peds, vehicle owners, callouts, pull-overs, pursuits and map zones.
+// on and off duty, naming peds, vehicle owners, callouts and pull-overs.
 using System;
 using LSPD_First_Response.Engine.Scripting.Entities;
 using Rage;
@@ -32,10 +32,6 @@ namespace LSPD_First_Response.Mod.API
 
         internal static Persona GetVehicleOwner(Vehicle vehicle) => Functions.GetVehicleOwner(vehicle);
 
-        internal static void SetLicenseState(Persona persona, ELicenseState state) => persona.ELicenseState = state;
-
-        internal static void AddCitation(Persona persona) => persona.Citations++;
-
         /// <summary>Offers a callout: raises Events.OnCalloutDisplayed and returns its handle.</summary>
         internal static LHandle OfferCallout(string name, string friendlyName = null)
         {
@@ -50,30 +46,13 @@ namespace LSPD_First_Response.Mod.API
 
         internal static void FinishCallout(LHandle callout) => Events.RaiseCalloutFinished(callout);
 
-        /// <summary>Starts a traffic stop of the suspect (counted on its persona); it stays current until EndPullover.</summary>
+        /// <summary>Starts a traffic stop of the suspect (counted on its persona); it stays current from then on.</summary>
         internal static LHandle StartPullover(Ped suspect)
         {
             var handle = new LHandle { PulloverSuspect = suspect };
             Functions.GetPersonaForPed(suspect).TimesStopped++;
             Functions.CurrentPullover = handle;
             return handle;
-        }
-
-        internal static void EndPullover() => Functions.CurrentPullover = null;
-
-        internal static LHandle StartPursuit() => Functions.ActivePursuit = new LHandle { CalloutName = "Pursuit" };
-
-        internal static void EndPursuit() => Functions.ActivePursuit = null;
-
-        /// <summary>Declares a named map area (a sphere); Functions.GetZoneAtPosition returns the first that holds the point.</summary>
-        internal static void AddZone(string realAreaName, Vector3 center, float radius) =>
-            Functions.Zones.Add(new WorldZone(realAreaName, center, radius));
-
-        /// <summary>Raised when the plug-in signals a ped lookup to the mod's own computer.</summary>
-        internal static event Action<Ped, Persona, string> PedLookedUp
-        {
-            add => PoliceComputerEvents.PedLookedUp += value;
-            remove => PoliceComputerEvents.PedLookedUp -= value;
         }
 
         /// <summary>Forgets every persona, owner, zone, pull-over and pursuit and goes off duty without raising the event.</summary>

@@ -1,6 +1,6 @@
 // Stands in for the police mod's own in-game police computer, which plug-ins reach only by the
 // shape of its members: a single instance holding the database of every persona the mod knows, a
-// lookup by lower-case full name, and the "ped looked up" event a plug-in may signal.
+// lookup by lower-case full name, and the "ped looked up" signal a plug-in may send.
 using System;
 using System.Collections.Generic;
 using LSPD_First_Response.Engine.Scripting.Entities;
@@ -24,12 +24,7 @@ namespace LSPD_First_Response.Mod.API
 
     internal static class PoliceComputerEvents
     {
-        /// <summary>Raised when a ped lookup is signalled: ped (may be null), persona, query text.</summary>
-        internal static event Action<Ped, Persona, string> PedLookedUp;
-
-        internal static void InvokePedLookedUpEvent(Ped ped, Persona persona, string query, bool fromComputer)
-        {
-            PedLookedUp?.Invoke(ped, persona, query);
-        }
+        /// <summary>The mod's own computer is not shown here: a signalled lookup has nowhere to go.</summary>
+        internal static void InvokePedLookedUpEvent(Ped ped, Persona persona, string query, bool fromComputer) { }
     }
 }

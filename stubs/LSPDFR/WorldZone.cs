@@ -1,5 +1,5 @@
 // Stands in for the police mod's map zone (LSPD_First_Response.Mod.API.WorldZone): the named area a
-// position lies in. Zones are the ones the host declares (LspdfrHost.AddZone).
+// position lies in (Functions.GetZoneAtPosition looks through Functions.Zones).
 using Rage;
 
 namespace LSPD_First_Response.Mod.API

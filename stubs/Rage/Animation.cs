@@ -5,9 +5,7 @@ namespace Rage
 {
     public sealed class AnimationDictionary
     {
-        public AnimationDictionary(string name) { Name = name; }
-
-        internal string Name { get; }
+        public AnimationDictionary(string name) { }
 
         /// <summary>Dictionaries need no streaming here: loading is immediate.</summary>
         public void LoadAndWait() { }
@@ -18,7 +16,6 @@ namespace Rage
     [Flags]
     public enum AnimationFlags
     {
-        None = 0,
         Loop = 1,
         UpperBodyOnly = 16,
         SecondaryTask = 32,

@@ -1,16 +1,15 @@
 // Stands in for the game's plug-in host API: the host-facing surface. The game itself is not
-// here, so whoever plays the host (the host example in stubs/Host, the tests, the other
-// stand-ins) drives the world through this internal class:
+// here, so whoever plays the host (the host example in stubs/Host, the tests) drives the world
+// through this internal class:
 //
-//   World      AddPed / AddVehicle / DefineVehicleModel / PutIntoVehicle / TakeOutOfVehicle /
-//              AddStreet / DefaultStreetName; entity state through the internal setters
-//              (Entity.Position, Heading, Speed, Height; Ped.IsDead; Vehicle.PrimaryColor,
-//              SecondaryColor), World.DateTime, Game.Resolution, Game.LocalPlayer.Character.
-//   Input      SetKey / PressKey (Keys), MoveMouse / SetMouseButton / Click / Scroll (pixels,
-//              notches), SetControl (a game control id, e.g. a pad button), UsingKeyboardAndMouse.
+//   World      AddPed / AddVehicle / DefineVehicleModel / PutIntoVehicle / TakeOutOfVehicle;
+//              entity state through the internal setters (Entity.Position, Heading, Speed, Height;
+//              Ped.IsDead; Vehicle.PrimaryColor, SecondaryColor), World.DateTime, Game.Resolution,
+//              Game.LocalPlayer.Character.
+//   Input      SetKey / PressKey (Keys), MoveMouse / Click / Scroll (pixels, notches), SetControl
+//              (a game control id, e.g. a pad button), UsingKeyboardAndMouse.
 //              Input is sampled at the start of each frame; a "press" lasts exactly one frame.
-//   Keyboard   QueueKeyboardText / QueueKeyboardCancel answer on-screen keyboards in order;
-//              KeyboardOpen / KeyboardTitle tell whether one is waiting.
+//   Keyboard   QueueKeyboardText / QueueKeyboardCancel answer on-screen keyboards in order.
 //   Frames     RunFrames(n) / RunFor(ms): each frame advances game time by FrameTimeMs, gives
 //              every live fiber its turn once, then raises Game.RawFrameRender.
 //              SetGraphicsTarget(g) makes the next frame's Rage.Graphics calls draw onto g.
@@ -95,17 +94,6 @@ namespace Rage
             ped.Speed = 0f;
         }
 
-        internal static void AddStreet(Vector3 center, float radius, string name)
-        {
-            lock (World.Sync) World.Streets.Add((center, radius, name));
-        }
-
-        internal static string DefaultStreetName
-        {
-            get => World.DefaultStreetName;
-            set => World.DefaultStreetName = value ?? string.Empty;
-        }
-
         private static Vector3 NextSpot(float ahead)
         {
             var player = Game.LocalPlayer.Character;
@@ -119,7 +107,6 @@ namespace Rage
         internal static void SetKey(Keys key, bool down) => Input.SetKey(key, down);
         internal static void PressKey(Keys key) => Input.Tap(key);
         internal static void MoveMouse(float x, float y) => Input.MoveMouse(x, y);
-        internal static void SetMouseButton(MouseButtons button, bool down) => Input.SetMouseButton(button, down);
         internal static void Click(float x, float y) { Input.MoveMouse(x, y); Input.TapMouse(MouseButtons.Left); }
         internal static void Scroll(int notches) => Input.Scroll(notches);
         internal static void SetControl(int control, bool down) => Input.SetControl(control, down);
@@ -128,8 +115,6 @@ namespace Rage
         // ---- on-screen keyboard ----
         internal static void QueueKeyboardText(string text) => Native.OnscreenKeyboard.Queue(text ?? string.Empty);
         internal static void QueueKeyboardCancel() => Native.OnscreenKeyboard.Queue(null);
-        internal static bool KeyboardOpen => Native.OnscreenKeyboard.IsOpen;
-        internal static string KeyboardTitle => Native.OnscreenKeyboard.Title;
 
         // ---- frames ----
         private static readonly object _frameLock = new object();
@@ -139,11 +124,8 @@ namespace Rage
 
         internal static int FrameTimeMs = 16;
         internal static long GameTime => Interlocked.Read(ref _gameTime);
-        internal static long FrameCount { get; private set; }
         internal static System.Drawing.Graphics FrameTarget { get; private set; }
         private static System.Drawing.Graphics _nextTarget;
-
-        internal static int LiveFibers { get { lock (_fibers) return _fibers.Count(f => !f.Finished); } }
 
         /// <summary>The next frame's Rage.Graphics calls draw onto this target (null: none).</summary>
         internal static void SetGraphicsTarget(System.Drawing.Graphics target) { _nextTarget = target; }
@@ -187,10 +169,8 @@ namespace Rage
                 try
                 {
                     Interlocked.Add(ref _gameTime, FrameTimeMs);
-                    FrameCount++;
                     if (!Game.IsPaused) World.DateTime = World.DateTime.AddMilliseconds(FrameTimeMs);
                     Input.BeginFrame();
-                    Native.NativeFunction.BeginFrame();
 
                     for (int i = 0; ; i++)
                     {
@@ -241,7 +221,7 @@ namespace Rage
     internal sealed class InputState
     {
         // Game control ids the mouse maps to.
-        internal const int Attack = 24, Aim = 25, CursorAccept = 237, CursorCancel = 238, CursorX = 239, CursorY = 240,
+        internal const int Attack = 24, CursorAccept = 237, CursorX = 239, CursorY = 240,
             CursorScrollUp = 241, CursorScrollDown = 242, WeaponWheelNext = 14, WeaponWheelPrev = 15, SelectNextWeapon = 16, SelectPrevWeapon = 17;
 
         private readonly object _sync = new object();
@@ -250,7 +230,7 @@ namespace Rage
         private readonly HashSet<int> _controlsHeld = new HashSet<int>();
         private HashSet<Keys> _keysNow = new HashSet<Keys>(), _keysBefore = new HashSet<Keys>();
         private HashSet<int> _controlsNow = new HashSet<int>(), _controlsBefore = new HashSet<int>();
-        private bool _left, _right, _leftTap;
+        private bool _leftTap;
         private int _scroll;
 
         internal float MouseX, MouseY;
@@ -263,15 +243,6 @@ namespace Rage
         internal void SetControl(int control, bool down) { lock (_sync) { if (down) _controlsHeld.Add(control); else _controlsHeld.Remove(control); } }
         internal void TapMouse(MouseButtons button) { lock (_sync) if (button == MouseButtons.Left) _leftTap = true; }
 
-        internal void SetMouseButton(MouseButtons button, bool down)
-        {
-            lock (_sync)
-            {
-                if (button == MouseButtons.Left) _left = down;
-                else if (button == MouseButtons.Right) _right = down;
-            }
-        }
-
         internal void BeginFrame()
         {
             lock (_sync)
@@ -281,9 +252,7 @@ namespace Rage
                 _keysNow = new HashSet<Keys>(_held);
                 _keysNow.UnionWith(_taps);
                 _controlsNow = new HashSet<int>(_controlsHeld);
-                bool left = _left || _leftTap;
-                if (left) { _keysNow.Add(Keys.LButton); _controlsNow.UnionWith(new[] { Attack, CursorAccept }); }
-                if (_right) { _keysNow.Add(Keys.RButton); _controlsNow.UnionWith(new[] { Aim, CursorCancel }); }
+                if (_leftTap) { _keysNow.Add(Keys.LButton); _controlsNow.UnionWith(new[] { Attack, CursorAccept }); }
                 // One wheel notch a frame, with a frame between notches, so each one is a fresh press.
                 bool scrolledBefore = _controlsBefore.Contains(CursorScrollUp) || _controlsBefore.Contains(CursorScrollDown);
                 if (_scroll != 0 && !scrolledBefore)
@@ -302,7 +271,6 @@ namespace Rage
 
         internal bool ControlHeld(int control) { lock (_sync) return _controlsNow.Contains(control); }
         internal bool ControlPressed(int control) { lock (_sync) return _controlsNow.Contains(control) && !_controlsBefore.Contains(control); }
-        internal bool ControlReleased(int control) { lock (_sync) return !_controlsNow.Contains(control) && _controlsBefore.Contains(control); }
 
         /// <summary>A control's value from 0 to 1: the cursor's position across the screen, or 1 for a held control.</summary>
         internal float ControlNormal(int control)
@@ -322,7 +290,7 @@ namespace Rage
             {
                 _held.Clear(); _taps.Clear(); _controlsHeld.Clear();
                 _keysNow.Clear(); _keysBefore.Clear(); _controlsNow.Clear(); _controlsBefore.Clear();
-                _left = _right = _leftTap = false;
+                _leftTap = false;
                 _scroll = 0;
                 MouseX = MouseY = 0f;
                 UsingKeyboardAndMouse = true;

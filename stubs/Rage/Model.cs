@@ -38,8 +38,6 @@ namespace Rage
 
         public void Dismiss() { }
 
-        public override string ToString() => _name;
-
         private Info Find()
         {
             lock (Declared) return Declared.TryGetValue(Hash, out var info) ? info : null;

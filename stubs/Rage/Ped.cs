@@ -9,7 +9,7 @@ namespace Rage
         internal Ped(Model model, Vector3 position, float heading) : base(model, position, heading)
         {
             Height = 1.8f;
-            Tasks = new TaskInvoker(this);
+            Tasks = new TaskInvoker();
         }
 
         /// <summary>Given by the host when it adds the ped; read by the police mod's stand-in for its persona.</summary>
@@ -59,21 +59,11 @@ namespace Rage
 
     public sealed class TaskInvoker
     {
-        private readonly Ped _ped;
+        internal TaskInvoker() { }
 
-        internal TaskInvoker(Ped ped) { _ped = ped; }
+        /// <summary>Animations only show in the game: nothing to do here.</summary>
+        public void PlayAnimation(AnimationDictionary dictionary, string animationName, float blendInSpeed, AnimationFlags flags) { }
 
-        /// <summary>The animation now playing as "dictionary/name", or null.</summary>
-        internal string Animation;
-
-        public void PlayAnimation(AnimationDictionary dictionary, string animationName, float blendInSpeed, AnimationFlags flags)
-        {
-            Animation = dictionary.Name + "/" + animationName;
-        }
-
-        public void ClearSecondary()
-        {
-            Animation = null;
-        }
+        public void ClearSecondary() { }
     }
 }

@@ -16,8 +16,6 @@ namespace Rage
             float dx = a.X - b.X, dy = a.Y - b.Y, dz = a.Z - b.Z;
             return dx * dx + dy * dy + dz * dz;
         }
-
-        public override string ToString() => $"({X:0.##}, {Y:0.##}, {Z:0.##})";
     }
 
     public struct Rotator

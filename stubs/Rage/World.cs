@@ -1,5 +1,5 @@
-// Stands in for the game's plug-in host API: World, which holds the entities the host added,
-// the world clock and the street names the host set, and answers line traces against them.
+// Stands in for the game's plug-in host API: World, which holds the entities the host added, the
+// world clock and street areas, and answers street names and line traces against the entities.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,7 +23,7 @@ namespace Rage
         /// <summary>The world clock; it advances with game time (see Host.RunFrames).</summary>
         public static DateTime DateTime { get; internal set; } = new DateTime(2024, 1, 1, 12, 0, 0);
 
-        /// <summary>Street areas the host set (centre, radius, name); the nearest containing one wins.</summary>
+        /// <summary>Street areas (centre, radius, name); the nearest containing one wins.</summary>
         internal static readonly List<(Vector3 Center, float Radius, string Name)> Streets = new List<(Vector3, float, string)>();
         internal static string DefaultStreetName = string.Empty;
 

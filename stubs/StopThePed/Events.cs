@@ -1,10 +1,10 @@
 // Stands in for Stop The Ped's StopThePed.API.Events: the static events pdComp subscribes to by name
-// (StpCompatibilityBridge, StpDiagnosticsLogger), raised here when the host plays the officer's part.
+// (StpCompatibilityBridge, StpDiagnosticsLogger); those the host plays the officer's part in (a stop,
+// an ID check, a pat-down) are raised here.
 using System.Runtime.CompilerServices;
 using Rage;
 
 [assembly: InternalsVisibleTo("Host")]
-[assembly: InternalsVisibleTo("pdComp.Tests")]
 
 namespace StopThePed.API
 {
@@ -43,12 +43,6 @@ namespace StopThePed.API
 
         internal static void RaiseAskId(Ped ped) => askIdEvent?.Invoke(ped);
 
-        internal static void RaiseAskDriverLicense(Ped ped) => askDriverLicenseEvent?.Invoke(ped);
-
-        internal static void RaiseAskRegistration(Ped ped) => askRegistrationEvent?.Invoke(ped);
-
-        internal static void RaiseAskInsurance(Ped ped) => askInsuranceEvent?.Invoke(ped);
-
         /// <summary>
         /// The officer pats the ped down. Items given here replace the ped's search items; they are
         /// written into the ped's metadata before the event fires, as the add-on does.
@@ -59,26 +53,5 @@ namespace StopThePed.API
             Functions.injectPedSearchItems(ped);
             patDownPedEvent?.Invoke(ped);
         }
-
-        internal static void RaisePedArrested(Ped ped) => pedArrestedEvent?.Invoke(ped);
-
-        internal static void RaiseBreathalyzerTest(Ped ped) => breathalyzerTestEvent?.Invoke(ped);
-
-        internal static void RaiseDrugSwabTest(Ped ped) => drugSwabTestEvent?.Invoke(ped);
-
-        internal static void RaiseAskPassengerId(Vehicle vehicle) => askPassengerIdEvent?.Invoke(vehicle);
-
-        /// <summary>
-        /// The officer searches the vehicle. Items given here replace the vehicle's search items and
-        /// are written into its metadata before the event fires.
-        /// </summary>
-        internal static void RaiseSearchVehicle(Vehicle vehicle, params string[] items)
-        {
-            if (items != null && items.Length > 0) Functions.SetVehicleSearchItems(vehicle, items);
-            Functions.injectVehicleSearchItems(vehicle);
-            searchVehicleEvent?.Invoke(vehicle);
-        }
-
-        internal static void RaisePerformWeaponSerialCheck() => performWeaponSerialCheckEvent?.Invoke();
     }
 }

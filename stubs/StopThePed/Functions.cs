@@ -1,5 +1,5 @@
 // Stands in for Stop The Ped's StopThePed.API.Functions and StopThePed.API.STPVehicleStatus: the
-// functions pdComp calls by name (StpApi), keeping per-ped and per-vehicle state that the host sets.
+// functions pdComp calls by name (StpApi, StpDiagnosticsLogger), keeping per-ped and per-vehicle state.
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
@@ -20,10 +20,6 @@ namespace StopThePed.API
         /// <summary>Metadata keys the add-on's search results are written under.</summary>
         private const string PedSearchKey = "searchPed";
         private const string VehicleSearchKey = "searchVehicle";
-
-        /// <summary>Metadata flags of the traffic-stop ticket hand-over.</summary>
-        private const string OutstandingTicketKey = "CompuLiteHasOutstandingTicket";
-        private const string GiveTicketKey = "STPTrafficStopGiveTicket";
 
         private sealed class PedState
         {
@@ -110,42 +106,10 @@ namespace StopThePed.API
             lock (Gate) PedOf(ped).Stopped = stopped;
         }
 
-        internal static void SetPedGrabbed(Ped ped, bool grabbed)
-        {
-            lock (Gate) PedOf(ped).Grabbed = grabbed;
-        }
-
-        internal static void SetPedAlcoholOverLimit(Ped ped, bool over)
-        {
-            lock (Gate) PedOf(ped).AlcoholOverLimit = over;
-        }
-
-        internal static void SetPedUnderDrugsInfluence(Ped ped, bool influenced)
-        {
-            lock (Gate) PedOf(ped).UnderDrugsInfluence = influenced;
-        }
-
         /// <summary>What a pat-down of this ped finds; written to metadata by injectPedSearchItems.</summary>
         internal static void SetPedSearchItems(Ped ped, IEnumerable<string> items)
         {
             lock (Gate) PedOf(ped).SearchItems = (items ?? Enumerable.Empty<string>()).ToList();
-        }
-
-        /// <summary>What a search of this vehicle finds; written to metadata by injectVehicleSearchItems.</summary>
-        internal static void SetVehicleSearchItems(Vehicle vehicle, IEnumerable<string> items)
-        {
-            lock (Gate) VehicleOf(vehicle).SearchItems = (items ?? Enumerable.Empty<string>()).ToList();
-        }
-
-        /// <summary>
-        /// The officer hands over the ticket from the traffic-stop menu: only possible when a
-        /// ticket is outstanding on the ped, and marks it given. Returns whether one was given.
-        /// </summary>
-        internal static bool GiveTicket(Ped ped)
-        {
-            if (!TryGetMetadata(ped, OutstandingTicketKey, out object outstanding) || !(outstanding is bool b) || !b)
-                return false;
-            return SetMetadata(ped, GiveTicketKey, true);
         }
 
         // ---------- state and metadata ----------
@@ -170,13 +134,6 @@ namespace StopThePed.API
             return metadata is DynamicObject store && store.TrySetMember(new KeySetter(key), value);
         }
 
-        private static bool TryGetMetadata(Entity entity, string key, out object value)
-        {
-            value = null;
-            object metadata = entity?.Metadata;
-            return metadata is DynamicObject store && store.TryGetMember(new KeyGetter(key), out value);
-        }
-
         /// <summary>Names a metadata key known only at run time.</summary>
         private sealed class KeySetter : SetMemberBinder
         {
@@ -184,14 +141,6 @@ namespace StopThePed.API
 
             public override DynamicMetaObject FallbackSetMember(DynamicMetaObject target, DynamicMetaObject value, DynamicMetaObject errorSuggestion)
                 => errorSuggestion ?? throw new InvalidOperationException("Metadata key " + Name + " cannot be written.");
-        }
-
-        private sealed class KeyGetter : GetMemberBinder
-        {
-            public KeyGetter(string name) : base(name, false) { }
-
-            public override DynamicMetaObject FallbackGetMember(DynamicMetaObject target, DynamicMetaObject errorSuggestion)
-                => errorSuggestion ?? throw new InvalidOperationException("Metadata key " + Name + " cannot be read.");
         }
     }
 }

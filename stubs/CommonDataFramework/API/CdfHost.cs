@@ -1,5 +1,5 @@
-// Stands in for the Common Data Framework's own start-up and shutdown, as the host example and the
-// tests drive it: dropping every ped and vehicle record it has built.
+// Stands in for the Common Data Framework's own start-up and shutdown, as the tests drive it:
+// dropping every ped and vehicle record it has built.
 using CommonDataFramework.Modules.PedDatabase;
 using CommonDataFramework.Modules.VehicleDatabase;
 

@@ -1,5 +1,5 @@
 // Stands in for Policing Redefined's event hub (PolicingRedefined.API.EventsAPI): identifications
-// handed to the officer, pat-downs and searches, vehicle checks. They are raised by PrHost.
+// handed to the officer, pat-downs and searches, vehicle checks. PrHost raises those the host plays.
 using System;
 using PolicingRedefined.Interaction.Assets;
 using Rage;
@@ -17,11 +17,7 @@ namespace PolicingRedefined.API
         public static event Action<Vehicle, bool> OnVehicleRanThroughDispatch;
 
         internal static void RaiseIdentificationGiven(Ped ped, EGivenIdentification id) => OnIdentificationGiven?.Invoke(ped, id);
-        internal static void RaiseDriverIdentificationGiven(Ped ped, EGivenIdentification id) => OnDriverIdentificationGiven?.Invoke(ped, id);
-        internal static void RaiseOccupantIdentificationGiven(Ped ped, EGivenIdentification id) => OnOccupantIdentificationGiven?.Invoke(ped, id);
         internal static void RaisePedPatDown(Ped ped) => OnPedPatDown?.Invoke(ped);
-        internal static void RaiseDeadPedSearched(Ped ped) => OnDeadPedSearched?.Invoke(ped);
-        internal static void RaiseRequestVehicleCheck(Vehicle vehicle, bool fromVin) => OnRequestVehicleCheck?.Invoke(vehicle, fromVin);
         internal static void RaiseVehicleRanThroughDispatch(Vehicle vehicle, bool fromVin) => OnVehicleRanThroughDispatch?.Invoke(vehicle, fromVin);
     }
 }

@@ -28,35 +28,18 @@ namespace Rage.Native
             return (T)Convert(Call(name, arguments ?? new object[0]), typeof(T));
         }
 
-        /// <summary>Set by DISABLE_ALL_CONTROL_ACTIONS for the current frame.</summary>
-        internal static bool ControlsDisabledThisFrame { get; private set; }
-
-        /// <summary>Set by HIDE_HUD_AND_RADAR_THIS_FRAME for the current frame.</summary>
-        internal static bool HudHiddenThisFrame { get; private set; }
-
-        internal static void BeginFrame()
-        {
-            ControlsDisabledThisFrame = false;
-            HudHiddenThisFrame = false;
-        }
-
         internal static object Call(string name, object[] a)
         {
             var input = Host.Input;
             switch (name)
             {
-                case "IS_CONTROL_PRESSED": return !ControlsDisabledThisFrame && input.ControlHeld(Int(a, 1));
                 case "IS_DISABLED_CONTROL_PRESSED": return input.ControlHeld(Int(a, 1));
-                case "IS_CONTROL_JUST_PRESSED": return !ControlsDisabledThisFrame && input.ControlPressed(Int(a, 1));
                 case "IS_DISABLED_CONTROL_JUST_PRESSED": return input.ControlPressed(Int(a, 1));
-                case "IS_CONTROL_JUST_RELEASED": return !ControlsDisabledThisFrame && input.ControlReleased(Int(a, 1));
-                case "IS_DISABLED_CONTROL_JUST_RELEASED": return input.ControlReleased(Int(a, 1));
-                case "GET_CONTROL_NORMAL": return ControlsDisabledThisFrame ? 0f : input.ControlNormal(Int(a, 1));
                 case "GET_DISABLED_CONTROL_NORMAL": return input.ControlNormal(Int(a, 1));
                 case "IS_USING_KEYBOARD_AND_MOUSE": return input.UsingKeyboardAndMouse;
 
-                case "DISABLE_ALL_CONTROL_ACTIONS": ControlsDisabledThisFrame = true; return null;
-                case "HIDE_HUD_AND_RADAR_THIS_FRAME": HudHiddenThisFrame = true; return null;
+                case "DISABLE_ALL_CONTROL_ACTIONS":
+                case "HIDE_HUD_AND_RADAR_THIS_FRAME":
                 case "ANIMPOSTFX_PLAY":
                 case "ANIMPOSTFX_STOP":
                 case "PLAY_SOUND_FRONTEND":
@@ -172,8 +155,6 @@ namespace Rage.Native
         private static readonly Queue<string> _answers = new Queue<string>();
         private static int _status = 3;
 
-        internal static bool IsOpen { get { lock (_sync) return _status == 0; } }
-        internal static string Title { get; private set; }
         internal static string Result { get; private set; }
 
         internal static void Queue(string answer) { lock (_sync) _answers.Enqueue(answer); }
@@ -182,7 +163,6 @@ namespace Rage.Native
         {
             lock (_sync)
             {
-                Title = title;
                 Result = null;
                 _status = 0;
             }
@@ -204,7 +184,7 @@ namespace Rage.Native
 
         internal static void Clear()
         {
-            lock (_sync) { _answers.Clear(); _status = 3; Title = null; Result = null; }
+            lock (_sync) { _answers.Clear(); _status = 3; Result = null; }
         }
     }
 }

@@ -9,9 +9,7 @@ namespace CommonDataFramework.Modules.VehicleDatabase
 {
     public enum EVehicleOwnerType
     {
-        Individual,
-        Company,
-        Government
+        Individual
     }
 
     public class VehicleData

@@ -4,15 +4,12 @@ namespace PolicingRedefined.Interaction.Assets
 {
     public enum EGivenIdentification
     {
-        DriversLicense,
-        IdCard,
-        Verbal
+        DriversLicense
     }
 
     public enum EFirearmState
     {
         Registered,
-        Unregistered,
         ScratchedSN
     }
 

@@ -18,7 +18,5 @@ namespace PolicingRedefined.Interaction.Assets.PedAttributes
             Fine = fine;
             IsArrestable = isArrestable;
         }
-
-        public override string ToString() => Reason + " ($" + Fine + ")";
     }
 }

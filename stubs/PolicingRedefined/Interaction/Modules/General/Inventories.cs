@@ -13,15 +13,6 @@ namespace PolicingRedefined.Interaction.Modules.General
         internal static readonly List<WeaponItem> WeaponItems = new List<WeaponItem>();
         internal static readonly List<SearchItem> MiscItems = new List<SearchItem>();
 
-        /// <summary>Files the item under its kind.</summary>
-        internal static void Add(SearchItem item)
-        {
-            if (item is DrugItem drug) DrugItems.Add(drug);
-            else if (item is FirearmItem firearm) FirearmItems.Add(firearm);
-            else if (item is WeaponItem weapon) WeaponItems.Add(weapon);
-            else if (item != null) MiscItems.Add(item);
-        }
-
         internal static void Clear()
         {
             DrugItems.Clear();
