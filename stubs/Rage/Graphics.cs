@@ -15,6 +15,7 @@ namespace Rage
         private static readonly object _sync = new object();
         private static readonly Dictionary<string, Font> _fonts = new Dictionary<string, Font>(StringComparer.OrdinalIgnoreCase);
         private static SD.Graphics _measure;
+        private static StringFormat _measureFormat;
         private readonly SD.Graphics _target;
 
         internal Graphics(SD.Graphics target) { _target = target; }
@@ -62,10 +63,13 @@ namespace Rage
             if (string.IsNullOrEmpty(text)) return SizeF.Empty;
             lock (_sync)
             {
-                if (_measure == null) _measure = SD.Graphics.FromImage(new Bitmap(1, 1));
-                var format = (StringFormat)StringFormat.GenericTypographic.Clone();
-                format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
-                return _measure.MeasureString(text, FontFor(fontName, fontSize), int.MaxValue, format);
+                if (_measure == null)
+                {
+                    _measure = SD.Graphics.FromImage(new Bitmap(1, 1));
+                    _measureFormat = (StringFormat)StringFormat.GenericTypographic.Clone();
+                    _measureFormat.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
+                }
+                return _measure.MeasureString(text, FontFor(fontName, fontSize), int.MaxValue, _measureFormat);
             }
         }
 

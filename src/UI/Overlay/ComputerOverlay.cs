@@ -386,7 +386,7 @@ namespace pdComp.UI.Overlay
         private List<RectangleF> ActiveMugshotHoles()
         {
             if (_mugshotSlots == null || _mugshotSlots.IsStale(SysTimeSpan.FromMilliseconds(200))) return new List<RectangleF>();
-            return _mugshotSlots.Snapshot().Select(kv => kv.Value).Where(r => r.Width > 0f && r.Height > 0f).ToList();
+            return _mugshotSlots.Snapshot().Select(kv => kv.Value).ToList();
         }
 
         private void DrawBezel(Graphics g, ComputerLayout layout)

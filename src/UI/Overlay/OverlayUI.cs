@@ -555,15 +555,14 @@ namespace pdComp.UI.Overlay
         }
 
         /// <summary>Win2k sunken edge: two shaded lines top-left, light bottom-right, as fields are drawn.</summary>
-        public static void DrawSunkenBevel(Graphics g, RectangleF r, Color fill)
+        public static void DrawSunkenBevel(Graphics g, RectangleF r, Color fill) => Win2kChrome.DrawSunkenFrame(g, r, fill);
+
+        /// <summary>The box fields and panels sit in: a rounded card with a hairline border on iOS, a sunken well on Win2k.</summary>
+        private static void DrawInsetBox(Graphics g, RectangleF r, Color fill, float iosRadius)
         {
-            FillMasked(g, r, fill);
-            FillMasked(g, new RectangleF(r.X, r.Y, r.Width, 1), OverlayTheme.ButtonShadow);
-            FillMasked(g, new RectangleF(r.X, r.Y + 1, 1, r.Height - 1), OverlayTheme.ButtonShadow);
-            FillMasked(g, new RectangleF(r.X + 1, r.Y + 1, r.Width - 2, 1), OverlayTheme.ButtonDkShadow);
-            FillMasked(g, new RectangleF(r.X + 1, r.Y + 2, 1, r.Height - 3), OverlayTheme.ButtonDkShadow);
-            FillMasked(g, new RectangleF(r.X + 1, r.Bottom - 1, r.Width - 1, 1), OverlayTheme.ButtonHighlight);
-            FillMasked(g, new RectangleF(r.Right - 1, r.Y + 1, 1, r.Height - 2), OverlayTheme.ButtonHighlight);
+            if (!OverlayTheme.IsIos) { DrawSunkenBevel(g, r, fill); return; }
+            FillRoundedRect(g, r, fill, iosRadius);
+            StrokeRoundedRect(g, r, OverlayTheme.IosCardBorder, iosRadius, 1f);
         }
 
         // --- controls ------------------------------------------------------------------
@@ -649,16 +648,7 @@ namespace pdComp.UI.Overlay
                 dim ? OverlayTheme.TextMuted : OverlayTheme.TextSecondary);
 
             var box = new RectangleF(r.X, r.Y + labelH, r.Width, Math.Max(0f, r.Height - labelH));
-            Color fill = hover ? OverlayTheme.FieldBgHover : OverlayTheme.FieldBg;
-            if (OverlayTheme.IsIos)
-            {
-                FillRoundedRect(g, box, fill, OverlayTheme.CornerField);
-                StrokeRoundedRect(g, box, OverlayTheme.IosCardBorder, OverlayTheme.CornerField, 1f);
-            }
-            else
-            {
-                DrawSunkenBevel(g, box, fill);
-            }
+            DrawInsetBox(g, box, hover ? OverlayTheme.FieldBgHover : OverlayTheme.FieldBg, OverlayTheme.CornerField);
             if (string.IsNullOrEmpty(value)) return;
 
             float padX = OverlayTheme.S(8f);
@@ -679,16 +669,7 @@ namespace pdComp.UI.Overlay
         public static void DrawSearchBar(Graphics g, RectangleF r, PointF cursor, string label, string hint)
         {
             if (!(r.Width > 0f) || !(r.Height > 0f)) return;
-            Color fill = r.Contains(cursor) ? OverlayTheme.FieldBgHover : OverlayTheme.FieldBg;
-            if (OverlayTheme.IsIos)
-            {
-                FillRoundedRect(g, r, fill, OverlayTheme.CornerField);
-                StrokeRoundedRect(g, r, OverlayTheme.IosCardBorder, OverlayTheme.CornerField, 1f);
-            }
-            else
-            {
-                DrawSunkenBevel(g, r, fill);
-            }
+            DrawInsetBox(g, r, r.Contains(cursor) ? OverlayTheme.FieldBgHover : OverlayTheme.FieldBg, OverlayTheme.CornerField);
 
             float icon = Math.Min(r.Height * 0.5f, OverlayTheme.S(20f));
             float ringR = icon * 0.32f;
@@ -846,15 +827,7 @@ namespace pdComp.UI.Overlay
         /// </summary>
         public static void DrawPanel(Graphics g, RectangleF r, string title)
         {
-            if (OverlayTheme.IsIos)
-            {
-                FillRoundedRect(g, r, OverlayTheme.IosCard, OverlayTheme.CornerCard);
-                StrokeRoundedRect(g, r, OverlayTheme.IosCardBorder, OverlayTheme.CornerCard, 1f);
-            }
-            else
-            {
-                DrawSunkenBevel(g, r, OverlayTheme.CardBg);
-            }
+            DrawInsetBox(g, r, OverlayTheme.IsIos ? OverlayTheme.IosCard : OverlayTheme.CardBg, OverlayTheme.CornerCard);
             if (string.IsNullOrEmpty(title)) return;
             float padX = OverlayTheme.S(14f);
             string text = TruncateToWidth(L.Source(title), OverlayTheme.FontTitle, OverlayTheme.SizeSmall, r.Width - padX * 2f);
@@ -1001,12 +974,6 @@ namespace pdComp.UI.Overlay
             return luminance > 0.55f ? Color.Black : OverlayTheme.TextOnAccent;
         }
 
-        private static Color Lighten(Color c, float t)
-        {
-            return Color.FromArgb(c.A,
-                (int)(c.R + (255 - c.R) * t),
-                (int)(c.G + (255 - c.G) * t),
-                (int)(c.B + (255 - c.B) * t));
-        }
+        private static Color Lighten(Color c, float t) => Win2kChrome.MixColor(c, Color.FromArgb(c.A, Color.White), t);
     }
 }

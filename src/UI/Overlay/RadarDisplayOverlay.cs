@@ -118,24 +118,21 @@ namespace pdComp.UI.Overlay
 
             _input.Tick(suppressHudCursor: false);
             PointF cursor = _input.Cursor;
-            RectangleF unit = UnitRect(Game.Resolution);
+            Size res = Game.Resolution;
+            RectangleF unit = UnitRect(res);
 
             if (_input.LeftClicked && unit.Contains(cursor))
             {
                 _dragging = true;
                 _dragOffset = new PointF(cursor.X - unit.X, cursor.Y - unit.Y);
             }
-            if (_dragging && _input.LeftDown)
+            if (_dragging && _input.LeftDown && res.Width > 0 && res.Height > 0)
             {
-                Size res = Game.Resolution;
-                if (res.Width > 0 && res.Height > 0)
-                {
-                    // Clamped so the whole unit stays on screen, which is also what UnitRect draws.
-                    float x = Clamp(cursor.X - _dragOffset.X, 0f, Math.Max(0f, res.Width - unit.Width));
-                    float y = Clamp(cursor.Y - _dragOffset.Y, 0f, Math.Max(0f, res.Height - unit.Height));
-                    _config.RadarDisplayXRatio = x / res.Width;
-                    _config.RadarDisplayYRatio = y / res.Height;
-                }
+                // Clamped so the whole unit stays on screen, which is also what UnitRect draws.
+                float x = Clamp(cursor.X - _dragOffset.X, 0f, Math.Max(0f, res.Width - unit.Width));
+                float y = Clamp(cursor.Y - _dragOffset.Y, 0f, Math.Max(0f, res.Height - unit.Height));
+                _config.RadarDisplayXRatio = x / res.Width;
+                _config.RadarDisplayYRatio = y / res.Height;
             }
             if (_input.LeftReleased) _dragging = false;
 
@@ -232,7 +229,7 @@ namespace pdComp.UI.Overlay
                 state.PatrolSpeed, PatrolDigitColor, false, blinkOn, labelSize);
 
             string limit = "LIMIT " + state.SpeedLimit + " " + unit;
-            SizeF sz = Graphics.MeasureText(limit, OverlayTheme.FontTitle, labelSize);
+            SizeF sz = OverlayUI.MeasureTextCached(limit, OverlayTheme.FontTitle, labelSize);
             g.DrawText(limit, OverlayTheme.FontTitle, labelSize,
                 new PointF(r.X + (r.Width - sz.Width) / 2f, windowY + windowH + r.Height * 0.08f), LabelColor);
         }
@@ -240,7 +237,7 @@ namespace pdComp.UI.Overlay
         private static void DrawWindow(Graphics g, RectangleF w, string label, int? speed, Color digits,
             bool alert, bool blinkOn, float labelSize)
         {
-            SizeF lsz = Graphics.MeasureText(label, OverlayTheme.FontTitle, labelSize);
+            SizeF lsz = OverlayUI.MeasureTextCached(label, OverlayTheme.FontTitle, labelSize);
             g.DrawText(label, OverlayTheme.FontTitle, labelSize,
                 new PointF(w.X + (w.Width - lsz.Width) / 2f, w.Y - labelSize * 1.5f), alert ? AlertColor : LabelColor);
 
@@ -253,7 +250,7 @@ namespace pdComp.UI.Overlay
 
             string text = speed.HasValue ? speed.Value.ToString() : "--";
             float size = w.Height * 0.62f;
-            SizeF sz = Graphics.MeasureText(text, OverlayTheme.FontTitle, size);
+            SizeF sz = OverlayUI.MeasureTextCached(text, OverlayTheme.FontTitle, size);
             g.DrawText(text, OverlayTheme.FontTitle, size,
                 new PointF(w.Right - sz.Width - w.Width * 0.08f, w.Y + (w.Height - sz.Height) / 2f),
                 alert && blinkOn ? AlertColor : digits);
@@ -263,14 +260,11 @@ namespace pdComp.UI.Overlay
         private static void DrawPlacement(Graphics g, RectangleF r, PointF cursor)
         {
             const float t = 2f;
-            g.DrawRectangle(new RectangleF(r.X - t, r.Y - t, r.Width + t * 2f, t), PlacementColor);
-            g.DrawRectangle(new RectangleF(r.X - t, r.Bottom, r.Width + t * 2f, t), PlacementColor);
-            g.DrawRectangle(new RectangleF(r.X - t, r.Y, t, r.Height), PlacementColor);
-            g.DrawRectangle(new RectangleF(r.Right, r.Y, t, r.Height), PlacementColor);
+            OverlayUI.StrokeRect(g, new RectangleF(r.X - t, r.Y - t, r.Width + t * 2f, r.Height + t * 2f), PlacementColor, t);
 
             const string help = "LAYOUT: drag to move | wheel or +/- to resize | Up/Down threshold | layout key saves";
             float size = 14f;
-            SizeF sz = Graphics.MeasureText(help, OverlayTheme.FontUI, size);
+            SizeF sz = OverlayUI.MeasureTextCached(help, OverlayTheme.FontUI, size);
             float y = r.Y - sz.Height - 8f;
             if (y < 0f) y = r.Bottom + 8f;
             g.DrawRectangle(new RectangleF(r.X, y - 2f, sz.Width + 12f, sz.Height + 4f), HousingColor);
