@@ -1,6 +1,6 @@
 // Stands in for the police mod's main API (LSPD_First_Response.Mod.API.Functions): the duty state,
 // one persona per ped and an owner per vehicle, the current pull-over and pursuit, callout names and
-// map zones. Duty, personas, owners and pull-overs are changed through LspdfrHost.
+// map zones (none: there is no map). Duty, personas, owners and pull-overs are changed through LspdfrHost.
 using System;
 using System.Collections.Generic;
 using LSPD_First_Response.Engine.Scripting.Entities;
@@ -14,7 +14,6 @@ namespace LSPD_First_Response.Mod.API
     {
         private static readonly Dictionary<Ped, Persona> _personaByPed = new Dictionary<Ped, Persona>();
         private static readonly Dictionary<Vehicle, Persona> _ownerByVehicle = new Dictionary<Vehicle, Persona>();
-        internal static readonly List<WorldZone> Zones = new List<WorldZone>();
         private static readonly Random _random = new Random();
 
         private static readonly string[] MaleNames = { "James", "Michael", "Robert", "David", "Daniel", "Carlos", "Kevin", "Marcus" };
@@ -77,12 +76,8 @@ namespace LSPD_First_Response.Mod.API
 
         public static string GetVehicleOwnerName(Vehicle vehicle) => GetVehicleOwner(vehicle)?.FullName;
 
-        public static WorldZone GetZoneAtPosition(Vector3 position)
-        {
-            foreach (var zone in Zones)
-                if (zone.Contains(position)) return zone;
-            return null;
-        }
+        /// <summary>The world here has no map, so no position lies in a named zone.</summary>
+        public static WorldZone GetZoneAtPosition(Vector3 position) => null;
 
         internal static void SetOnDuty(bool onDuty)
         {
@@ -138,7 +133,6 @@ namespace LSPD_First_Response.Mod.API
         {
             _personaByPed.Clear();
             _ownerByVehicle.Clear();
-            Zones.Clear();
             PoliceComputer.Instance.personaDB.Clear();
             CurrentPullover = null;
             ActivePursuit = null;

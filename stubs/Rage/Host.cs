@@ -205,7 +205,6 @@ namespace Rage
                 lock (_fibers) { fibers = _fibers.ToArray(); _fibers.Clear(); }
                 foreach (var f in fibers) f.Abort();
                 foreach (var e in World.Entities) e.Delete();
-                lock (World.Sync) World.Streets.Clear();
                 Game.LocalPlayer.Character = new Ped(new Model("mp_m_freemode_01"), new Vector3(0f, 0f, 0f), 0f);
                 Game.IsPaused = false;
                 Input.Clear();

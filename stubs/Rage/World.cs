@@ -23,22 +23,8 @@ namespace Rage
         /// <summary>The world clock; it advances with game time (see Host.RunFrames).</summary>
         public static DateTime DateTime { get; internal set; } = new DateTime(2024, 1, 1, 12, 0, 0);
 
-        /// <summary>Street areas (centre, radius, name); the nearest containing one wins.</summary>
-        internal static readonly List<(Vector3 Center, float Radius, string Name)> Streets = new List<(Vector3, float, string)>();
-        internal static string DefaultStreetName = string.Empty;
-
-        public static string GetStreetName(Vector3 position)
-        {
-            lock (Sync)
-            {
-                var hit = Streets
-                    .Where(s => Vector3.DistanceSquared(s.Center, position) <= s.Radius * s.Radius)
-                    .OrderBy(s => Vector3.DistanceSquared(s.Center, position))
-                    .Select(s => s.Name)
-                    .FirstOrDefault();
-                return hit ?? DefaultStreetName;
-            }
-        }
+        /// <summary>The world here has no map, so no position lies on a named street.</summary>
+        public static string GetStreetName(Vector3 position) => string.Empty;
 
         /// <summary>
         /// Traces the segment against the entities in the world, each taken as a sphere of half
