@@ -103,13 +103,12 @@ namespace pdComp.Data
                 ApplyModifier(result, modifier);
             }
 
-            // This adds enhancement tier deltas and the felony floors on top of what the modifiers
-            // set. Example: base tier 2, modifier tier 3 and an enhancement with delta 1 gives
-            // tier 4.
-            result.Tier = EffectiveTier(result);
-            // Severity is recomputed from the final tier, which overrides any severity a modifier
+            // Tier keeps what the modifiers set: every reader of the filed charge adds the enhancement
+            // tier deltas and the felony floors through EffectiveTier, so they are not folded in here.
+            // Example: base tier 2, modifier tier 3 and an enhancement with delta 1 gives tier 4.
+            // Severity is recomputed from that final tier, which overrides any severity a modifier
             // set. Tier 3 and above become Felony.
-            result.Severity = SeverityFromTier(result.Tier, result.Severity);
+            result.Severity = SeverityFromTier(EffectiveTier(result), result.Severity);
             if (string.IsNullOrWhiteSpace(result.LegalClass))
             {
                 result.LegalClass = LegalClassFromSeverity(result.Severity, result.Wobbler);

@@ -38,8 +38,10 @@ namespace pdComp.Tests
             Assert.Equal("Low description", charge.Description);
             Assert.Equal(new[] { "M1", "M2" }, charge.SelectedModifiers.Select(m => m.Id));
             Assert.False(ChargeMetadata.HasSelectableDetails(charge));
-            // Tier 3 from M1, +1 from E1, E2's negative delta ignored; severity follows the tier.
-            Assert.Equal(4, charge.Tier);
+            // Tier 3 from M1, +1 from E1 (once), E2's negative delta ignored; severity follows the tier.
+            // Weight: 6 for tier 4, M1's 2, M2's negative weight ignored, E1's 3.
+            Assert.Equal(4, ChargeMetadata.EffectiveTier(charge));
+            Assert.Equal(11, ChargeMetadata.CourtWeight(charge));
             Assert.Equal(ChargeSeverity.Felony, charge.Severity);
             Assert.Equal("HIGH + PC.12022", ChargeMetadata.DisplayCode(charge));
             Assert.Equal("HIGH + PC.12022   Low description", ChargeMetadata.DisplayChargeLine(charge));

@@ -166,10 +166,9 @@ namespace pdComp.UI.Overlay.Pages
             float x = inner.X + OverlayTheme.S(6f);
             float y = inner.Y + OverlayTheme.S(4f);
             float line = OverlayTheme.S(20f);
-            string name = string.IsNullOrWhiteSpace(_config?.OfficerName) ? L.Source("(not set)") : _config.OfficerName;
-            string callsign = string.IsNullOrWhiteSpace(_config?.OfficerCallsign) ? L.Source("(not set)") : _config.OfficerCallsign;
-            DrawField(g, inner, x, y, "Officer", name, OverlayTheme.TextPrimary);
-            DrawField(g, inner, x, y + line, "Callsign", callsign, OverlayTheme.TextPrimary);
+            // The name and callsign that every form and filed record signs with.
+            DrawField(g, inner, x, y, "Officer", OfficerIdentity.Current(_config), OverlayTheme.TextPrimary);
+            DrawField(g, inner, x, y + line, "Callsign", OfficerIdentity.Callsign(_config), OverlayTheme.TextPrimary);
             DrawField(g, inner, x, y + line * 2f, "Active subject", c.Subject ?? L.Source("(none)"),
                 c.Subject == null ? OverlayTheme.TextMuted : OverlayTheme.AccentBlue);
         }
