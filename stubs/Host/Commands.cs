@@ -80,13 +80,22 @@ namespace GameHost
 
                 case "patdown":
                     Ped patted = FindPed(words);
+                    // What the ped carries, after the name: items separated by ';'.
+                    string[] carried = string.Join(" ", words.Skip(3)).Split(';')
+                        .Select(i => i.Trim()).Where(i => i.Length > 0).ToArray();
                     Program.RunOnFiber("patdown", () =>
                     {
                         bool any = false;
-                        if (Program.IsLoaded("PolicingRedefined")) { PrPatDown(patted); any = true; }
-                        if (Program.IsLoaded("StopThePed")) { StpPatDown(patted); any = true; }
+                        if (Program.IsLoaded("PolicingRedefined")) { PrPatDown(patted, carried); any = true; }
+                        if (Program.IsLoaded("StopThePed")) { StpPatDown(patted, carried); any = true; }
                         if (!any) Console.WriteLine("[host] neither Policing Redefined nor Stop The Ped is loaded: no pat-down event fired.");
                     });
+                    return true;
+
+                case "seize":
+                    if (!Program.IsLoaded("PolicingRedefined")) throw new InvalidOperationException("Policing Redefined is not loaded");
+                    Ped searched = FindPed(words);
+                    Program.RunOnFiber("seize", () => PrSeize(searched));
                     return true;
 
                 case "pullover":
@@ -97,6 +106,15 @@ namespace GameHost
                     {
                         LspdfrHost.StartPullover(suspect);
                         if (Program.IsLoaded("StopThePed")) StpStopPed(suspect);
+                    });
+                    return true;
+
+                case "ticket":
+                    if (!Program.IsLoaded("StopThePed")) throw new InvalidOperationException("Stop The Ped is not loaded");
+                    Ped ticketed = FindPed(words);
+                    Program.RunOnFiber("ticket", () =>
+                    {
+                        if (!StpGiveTicket(ticketed)) Console.WriteLine("[host] " + ticketed.Forename + " " + ticketed.Surname + " has no outstanding ticket.");
                     });
                     return true;
 
@@ -255,13 +273,20 @@ namespace GameHost
         private static void PrGiveIdentification(Ped ped) => PolicingRedefined.API.PrHost.GiveIdentification(ped);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void PrPatDown(Ped ped) => PolicingRedefined.API.PrHost.PatDown(ped);
+        private static void PrPatDown(Ped ped, string[] items) =>
+            PolicingRedefined.API.PrHost.PatDown(ped, items.Select(i => new PolicingRedefined.Interaction.Assets.SearchItem(i)).ToArray());
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void PrSeize(Ped ped) => PolicingRedefined.API.PrHost.Seize(ped);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void StpAskId(Ped ped) => StopThePed.API.Events.RaiseAskId(ped);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void StpPatDown(Ped ped) => StopThePed.API.Events.RaisePatDown(ped);
+        private static void StpPatDown(Ped ped, string[] items) => StopThePed.API.Events.RaisePatDown(ped, items);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static bool StpGiveTicket(Ped ped) => StopThePed.API.Functions.GiveOutstandingTicket(ped);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void StpStopPed(Ped ped) => StopThePed.API.Events.RaiseStopPed(ped);

@@ -1,5 +1,6 @@
 // Stands in for Stop The Ped's StopThePed.API.Functions and StopThePed.API.STPVehicleStatus: the
-// functions pdComp calls by name (StpApi, StpDiagnosticsLogger), keeping per-ped and per-vehicle state.
+// functions pdComp calls by name (StpApi, StpDiagnosticsLogger), keeping per-ped and per-vehicle state,
+// and the traffic-stop menu's hand-over of an outstanding ticket, which the host plays.
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
@@ -20,6 +21,10 @@ namespace StopThePed.API
         /// <summary>Metadata keys the add-on's search results are written under.</summary>
         private const string PedSearchKey = "searchPed";
         private const string VehicleSearchKey = "searchVehicle";
+
+        /// <summary>Metadata flags of a ticket another plug-in leaves for the traffic-stop menu to hand over.</summary>
+        private const string OutstandingTicketKey = "CompuLiteHasOutstandingTicket";
+        private const string GiveTicketKey = "STPTrafficStopGiveTicket";
 
         private sealed class PedState
         {
@@ -112,6 +117,19 @@ namespace StopThePed.API
             lock (Gate) PedOf(ped).SearchItems = (items ?? Enumerable.Empty<string>()).ToList();
         }
 
+        /// <summary>
+        /// The officer hands the ped its outstanding ticket from the traffic-stop menu: the give-ticket
+        /// flag is set. False, and nothing changes, when the ped has no outstanding ticket.
+        /// </summary>
+        internal static bool GiveOutstandingTicket(Ped ped)
+        {
+            object metadata = ped?.Metadata;
+            if (!(metadata is DynamicObject store) || !store.TryGetMember(new KeyGetter(OutstandingTicketKey), out object outstanding)
+                || !(outstanding is bool owed) || !owed)
+                return false;
+            return SetMetadata(ped, GiveTicketKey, true);
+        }
+
         // ---------- state and metadata ----------
 
         private static PedState PedOf(Ped ped)
@@ -132,6 +150,15 @@ namespace StopThePed.API
         {
             object metadata = entity?.Metadata;
             return metadata is DynamicObject store && store.TrySetMember(new KeySetter(key), value);
+        }
+
+        /// <summary>Names a metadata key to read, known only at run time.</summary>
+        private sealed class KeyGetter : GetMemberBinder
+        {
+            public KeyGetter(string name) : base(name, false) { }
+
+            public override DynamicMetaObject FallbackGetMember(DynamicMetaObject target, DynamicMetaObject errorSuggestion)
+                => errorSuggestion ?? throw new InvalidOperationException("Metadata key " + Name + " cannot be read.");
         }
 
         /// <summary>Names a metadata key known only at run time.</summary>

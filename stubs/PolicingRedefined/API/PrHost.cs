@@ -1,6 +1,6 @@
 // Stands in for Policing Redefined's own game logic, as the host example and the tests drive it:
-// identifications, pat-downs (with what the ped carries), vehicles run through dispatch, and the
-// citations handed to a ped.
+// identifications, pat-downs (with what the ped carries), seizing what was found, vehicles run
+// through dispatch, and the citations handed to a ped.
 using System.Collections.Generic;
 using PolicingRedefined.Interaction.Assets;
 using PolicingRedefined.Interaction.Assets.PedAttributes;
@@ -29,6 +29,22 @@ namespace PolicingRedefined.API
         {
             if (items.Length > 0) SetPedSearchItems(ped, items);
             EventsAPI.RaisePedPatDown(ped);
+        }
+
+        /// <summary>
+        /// The officer seizes what the ped carries into the evidence inventory (PlayerInventory, one list
+        /// a kind of item), where it counts as bagged; the ped carries it no more.
+        /// </summary>
+        internal static void Seize(Ped ped)
+        {
+            foreach (SearchItem item in SearchItemsAPI.GetPedSearchItems(ped))
+            {
+                if (item is DrugItem drug) PlayerInventory.DrugItems.Add(drug);
+                else if (item is FirearmItem firearm) PlayerInventory.FirearmItems.Add(firearm);
+                else if (item is WeaponItem weapon) PlayerInventory.WeaponItems.Add(weapon);
+                else PlayerInventory.MiscItems.Add(item);
+            }
+            SetPedSearchItems(ped);
         }
 
         internal static void RunVehicleThroughDispatch(Vehicle vehicle, bool fromVin = false) => EventsAPI.RaiseVehicleRanThroughDispatch(vehicle, fromVin);
