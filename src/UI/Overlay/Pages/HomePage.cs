@@ -40,6 +40,7 @@ namespace pdComp.UI.Overlay.Pages
             public int Peds, Plates, Evidence, Citations, Arrests, Reports;
             public CallDataSnapshot CallData;
             public string Subject;
+            public string Officer, Callsign;
             public string Names = string.Empty;
             public string PlateList = string.Empty;
         }
@@ -96,7 +97,10 @@ namespace pdComp.UI.Overlay.Pages
                     Arrests = _store?.Arrests.Count ?? 0,
                     Reports = _store?.Reports.Count ?? 0,
                     CallData = _callData?.Snapshot() ?? new CallDataSnapshot(),
-                    Subject = _active != null && _active.HasValue ? _active.FullName + "  (DOB " + _active.Dob + ")" : null
+                    Subject = _active != null && _active.HasValue ? _active.FullName + "  (DOB " + _active.Dob + ")" : null,
+                    // The name and callsign that every form and filed record signs with.
+                    Officer = OfficerIdentity.Current(_config),
+                    Callsign = OfficerIdentity.Callsign(_config)
                 };
                 if (_peds != null)
                     c.Names = string.Join(", ", _peds.AllCollected().Select(p => p.Forename + " " + p.Surname));
@@ -166,9 +170,8 @@ namespace pdComp.UI.Overlay.Pages
             float x = inner.X + OverlayTheme.S(6f);
             float y = inner.Y + OverlayTheme.S(4f);
             float line = OverlayTheme.S(20f);
-            // The name and callsign that every form and filed record signs with.
-            DrawField(g, inner, x, y, "Officer", OfficerIdentity.Current(_config), OverlayTheme.TextPrimary);
-            DrawField(g, inner, x, y + line, "Callsign", OfficerIdentity.Callsign(_config), OverlayTheme.TextPrimary);
+            DrawField(g, inner, x, y, "Officer", c.Officer, OverlayTheme.TextPrimary);
+            DrawField(g, inner, x, y + line, "Callsign", c.Callsign, OverlayTheme.TextPrimary);
             DrawField(g, inner, x, y + line * 2f, "Active subject", c.Subject ?? L.Source("(none)"),
                 c.Subject == null ? OverlayTheme.TextMuted : OverlayTheme.AccentBlue);
         }
