@@ -318,7 +318,7 @@ namespace pdComp.Tracking
             // Plate / vehicle evidence should follow the Outcomes suspect we're editing
             // later in the stop (e.g. stopped before a known ID was recorded). Weapons
             // and paraphernalia still stay locked to the subject they were found on.
-            if (IsSharedAcrossSubjects(update))
+            if (IsSharedAcrossSubjects(update) && !IsUnassignedSubject(update.SubjectFullName))
                 item.SubjectFullName = update.SubjectFullName;
             else if (IsUnassignedSubject(item.SubjectFullName) && !string.IsNullOrWhiteSpace(update.SubjectFullName))
                 item.SubjectFullName = update.SubjectFullName;

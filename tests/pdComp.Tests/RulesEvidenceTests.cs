@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using pdComp.Data;
 using pdComp.Data.Models;
+using pdComp.Tracking;
 using Xunit;
 
 namespace pdComp.Tests
@@ -49,6 +50,16 @@ namespace pdComp.Tests
             Assert.Empty(EvidenceRelevance.FindLinkedCharges(arrest, loose));
             Assert.Equal("unlinked", EvidenceRelevance.LinkedChargeDisplay(loose));
             Assert.Equal(0, EvidenceRelevance.BestLinkedScore(arrest, loose));
+        }
+
+        [Fact]
+        public void VehicleEvidenceKeepsItsSuspectWhenTheSameFindComesBackWithoutOne()
+        {
+            var evidence = new EvidenceRegistry();
+            evidence.AddOrUpdate(new EvidenceItem { SubjectFullName = "Max Bolt", Description = "Crowbar", Source = "Stop The Ped search", FoundOn = "Vehicle AB 12" });
+            evidence.AddOrUpdate(new EvidenceItem { Description = "Crowbar", Source = "Stop The Ped search", FoundOn = "Vehicle AB 12" });
+
+            Assert.Equal("Max Bolt", Assert.Single(evidence.ForSubject("Max Bolt")).SubjectFullName);
         }
     }
 }
