@@ -473,9 +473,9 @@ namespace pdComp.UI.Overlay.Pages
                 y += cardH + gap;
             }
 
-            // Assumes uniform card height; for example, 5 cards at 88 + 8 give 480 units of
-            // content.
-            _listScroll.ContentHeight = _callouts.Count * (cardH + gap);
+            // Assumes uniform card height; for example, 5 cards at 88 + 8 plus 12 padding top and
+            // bottom give 504 units of content.
+            _listScroll.ContentHeight = _callouts.Count * (cardH + gap) + pad * 2f;
             _listScroll.ViewHeight = content.Height;
             _listScroll.LineHeight = cardH + gap;
             _listScroll.Clamp();
