@@ -123,6 +123,12 @@ namespace pdComp.Tests
 
                 Assert.Equal("John Doe", Main.Active.FullName);
                 Assert.True(Main.Peds.FindRecordByExactName("John Doe").IsWanted);
+
+                // The selected subject stays selected when a name that sorts before it is collected.
+                OnDuty.ClickAt(lookup, ((List<RectangleF>)OnDuty.Field(lookup, "_listRowHits")).Single());
+                IdentifiedPed("Ann", "Able");
+                OnDuty.ClickToolbar(lookup, "Refresh");
+                Assert.Equal("John Doe", Main.Active.FullName);
             }
         }
 

@@ -167,8 +167,8 @@ namespace pdComp.UI.Overlay.Pages
 
         /// <summary>
         /// Runs every tick. Lists and hit arrays are replaced only when the sorted collection
-        /// differs, which avoids allocating each frame. A selection past the new end is dropped so
-        /// _cards is never indexed out of range.
+        /// differs, which avoids allocating each frame. The selection follows the same persona into
+        /// the new list and is dropped if that persona is gone, so _cards is never indexed out of range.
         /// </summary>
         private void RefreshCards()
         {
@@ -177,9 +177,10 @@ namespace pdComp.UI.Overlay.Pages
             // when the sizes differ.
             if (list.Count != _cards.Count || !list.SequenceEqual(_cards))
             {
+                Persona selected = _selectedIndex >= 0 && _selectedIndex < _cards.Count ? _cards[_selectedIndex] : null;
                 _cards = list;
                 _cardHits = new RectangleF[_cards.Count];
-                if (_selectedIndex >= _cards.Count) _selectedIndex = -1;
+                _selectedIndex = selected != null ? _cards.FindIndex(p => string.Equals(p.FullName, selected.FullName, StringComparison.OrdinalIgnoreCase)) : -1;
             }
         }
 
