@@ -152,6 +152,11 @@ namespace pdComp.Tests
                 OnDuty.ClickToolbar(lookup, "BOLO");
                 Assert.False(Main.VehicleBolos.IsActive("BOL0 42"));
                 Assert.Empty(VehicleDataController.GetVehicleData(car).GetAllBOLOs());
+
+                // The selected plate stays selected when a plate that sorts before it is tagged.
+                PrHost.RunVehicleThroughDispatch(RageHost.AddVehicle("AAA 1", "blista"));
+                OnDuty.ClickToolbar(lookup, "Refresh");
+                Assert.Equal("BOL0 42", OnDuty.Field(lookup, "_detailPlate"));
             }
         }
 

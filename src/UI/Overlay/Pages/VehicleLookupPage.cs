@@ -130,14 +130,16 @@ namespace pdComp.UI.Overlay.Pages
             // Nothing is rebuilt when the sorted plate set is unchanged. This runs every tick, and
             // reallocating _cardHits would wipe the hit rects set during the last draw.
             if (list.SequenceEqual(_plates, StringComparer.OrdinalIgnoreCase)) return;
+            string selected = _selectedIndex >= 0 && _selectedIndex < _plates.Count ? _plates[_selectedIndex] : null;
             _plates = list;
             // Card hit rects are indexed in step with _plates, so the array must be resized
             // whenever the list changes. Its entries stay empty until the next DrawGrid fills
             // them.
             _cardHits = new RectangleF[_plates.Count];
-            // A selection past the end of a shorter list is dropped, because the draw code indexes
-            // _plates[_selectedIndex] without a bounds check.
-            if (_selectedIndex >= _plates.Count) _selectedIndex = -1;
+            // The selection follows its plate to the plate's new index, and is dropped when the
+            // plate has left the list, because the draw code indexes _plates[_selectedIndex]
+            // without a bounds check.
+            _selectedIndex = selected == null ? -1 : _plates.FindIndex(p => string.Equals(p, selected, StringComparison.OrdinalIgnoreCase));
         }
 
         public void OnClick(PointF cursor)
