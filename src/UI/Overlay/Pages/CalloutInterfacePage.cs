@@ -172,6 +172,7 @@ namespace pdComp.UI.Overlay.Pages
         {
             // Any failure while reading history leaves an empty list rather than breaking the
             // overlay draw loop.
+            Guid selectedId = _selectedIndex >= 0 && _selectedIndex < _callouts.Count ? _callouts[_selectedIndex].Id : Guid.Empty;
             try
             {
                 _callContext?.UpdateCalloutStatuses();
@@ -183,6 +184,8 @@ namespace pdComp.UI.Overlay.Pages
                 _callouts = new List<CalloutLogEntry>();
             }
 
+            // The selection follows its callout when newer ones are listed above it.
+            if (selectedId != Guid.Empty) _selectedIndex = _callouts.FindIndex(c => c.Id == selectedId);
             if (_callouts.Count == 0)
             {
                 _selectedIndex = -1;
