@@ -17,7 +17,7 @@ using RageHost = Rage.Host;
 
 namespace pdComp.Tests
 {
-    /// <summary>The jobs of the plan, each driven as Main joins it, on the stand-ins.</summary>
+    /// <summary>The program's jobs, each driven as Main joins it, on the stand-ins.</summary>
     public class JobsTests
     {
         [Fact]
