@@ -44,8 +44,7 @@ namespace Rage
         /// <summary>Adds a ped; with no position it stands a few metres in front of the player.</summary>
         internal static Ped AddPed(string forename, string surname, string model = "a_m_y_genstreet_01", Vector3? position = null, float heading = 0f)
         {
-            var ped = new Ped(new Model(model), position ?? NextSpot(3f), heading) { Forename = forename, Surname = surname };
-            return ped;
+            return new Ped(new Model(model), position ?? NextSpot(3f), heading) { Forename = forename, Surname = surname };
         }
 
         /// <summary>Declares what a vehicle model is; a police model is an emergency vehicle too.</summary>
