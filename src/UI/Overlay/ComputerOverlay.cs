@@ -631,12 +631,12 @@ namespace pdComp.UI.Overlay
         private static RectangleF FindOpening(Bitmap bmp)
         {
             int cx = bmp.Width / 2, cy = bmp.Height / 2;
-            if (bmp.Width == 0 || bmp.Height == 0 || bmp.GetPixel(cx, cy).A > 16) return RectangleF.Empty;
+            if (bmp.Width == 0 || bmp.Height == 0 || bmp.GetPixel(cx, cy).A > TextureLayout.AlphaThreshold) return RectangleF.Empty;
             int left = cx, right = cx, top = cy, bottom = cy;
-            while (left > 0 && bmp.GetPixel(left - 1, cy).A <= 16) left--;
-            while (right < bmp.Width - 1 && bmp.GetPixel(right + 1, cy).A <= 16) right++;
-            while (top > 0 && bmp.GetPixel(cx, top - 1).A <= 16) top--;
-            while (bottom < bmp.Height - 1 && bmp.GetPixel(cx, bottom + 1).A <= 16) bottom++;
+            while (left > 0 && bmp.GetPixel(left - 1, cy).A <= TextureLayout.AlphaThreshold) left--;
+            while (right < bmp.Width - 1 && bmp.GetPixel(right + 1, cy).A <= TextureLayout.AlphaThreshold) right++;
+            while (top > 0 && bmp.GetPixel(cx, top - 1).A <= TextureLayout.AlphaThreshold) top--;
+            while (bottom < bmp.Height - 1 && bmp.GetPixel(cx, bottom + 1).A <= TextureLayout.AlphaThreshold) bottom++;
             return new RectangleF(left / (float)bmp.Width, top / (float)bmp.Height,
                 (right - left + 1) / (float)bmp.Width, (bottom - top + 1) / (float)bmp.Height);
         }

@@ -15,8 +15,6 @@ namespace pdComp.UI.Overlay
     /// </summary>
     internal class CursorSprite
     {
-        /// <summary>Alpha at or below which a pixel counts as transparent, as in TextureLayout.</summary>
-        private const int AlphaThreshold = 16;
         /// <summary>The silhouette is sampled in this many bands at most, so a large image
         /// still gives only a handful of holes.</summary>
         private const int MaxBands = 24;
@@ -112,7 +110,7 @@ namespace pdComp.UI.Overlay
                 left[y] = -1; right[y] = -1;
                 for (int x = 0; x < w; x++)
                 {
-                    if (bytes[y * stride + x * 4 + 3] <= AlphaThreshold) continue;
+                    if (bytes[y * stride + x * 4 + 3] <= TextureLayout.AlphaThreshold) continue;
                     if (left[y] < 0) left[y] = x;
                     right[y] = x;
                 }

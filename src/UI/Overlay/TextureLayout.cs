@@ -11,6 +11,8 @@ namespace pdComp.UI.Overlay
     internal static class TextureLayout
     {
         public static readonly RectangleF FullSource = new RectangleF(0, 0, 1, 1);
+        /// <summary>Alpha at or below which a pixel counts as transparent.</summary>
+        internal const int AlphaThreshold = 16;
 
         /// <summary>
         /// Returns the visible area as fractions of the image, so (0,0,1,1) means the whole image.
@@ -70,7 +72,7 @@ namespace pdComp.UI.Overlay
                         if (idx < 0 || idx + 3 >= bytes.Length) continue;
                         // With Format32bppArgb the fourth byte of each pixel is alpha; pixels with
                         // alpha 16 or less count as transparent.
-                        if (bytes[idx + 3] <= 16) continue;
+                        if (bytes[idx + 3] <= AlphaThreshold) continue;
                         if (x < min_x) min_x = x;
                         if (x > max_x) max_x = x;
                         if (y < min_y) min_y = y;
