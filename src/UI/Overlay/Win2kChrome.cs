@@ -130,12 +130,12 @@ namespace pdComp.UI.Overlay
             // inner width 500 with 3 segments gives 160 and 170 + 170.
             float innerW = area.Width - pad * 2;
             int n = segments.Length;
-            float firstW = n > 1 ? innerW * 0.32f : innerW;
-            float otherW = n > 1 ? (innerW - firstW) / (n - 1) : 0;
+            float lastW = n > 1 ? innerW * 0.32f : innerW;
+            float otherW = n > 1 ? (innerW - lastW) / (n - 1) : 0;
             float x = area.X + pad;
             for (int i = 0; i < n; i++)
             {
-                float w = i == n - 1 ? firstW : otherW;
+                float w = i == n - 1 ? lastW : otherW;
                 // Each cell is 4 units narrower than its slot, leaving a gap before the next cell.
                 var cell = new RectangleF(x, area.Y + OverlayTheme.S(3f), w - OverlayTheme.S(4f), area.Height - OverlayTheme.S(6f));
                 OverlayUI.FillMasked(g, new RectangleF(cell.X, cell.Y, cell.Width, 1), OverlayTheme.ButtonShadow);
