@@ -846,14 +846,14 @@ namespace pdComp.UI.Overlay
         private static void AddProceduralCursorHoles(List<RectangleF> sink, PointF p)
         {
             // Matches DrawCursorProcedural's staircase plus its shadow offset.
-            float dx = OverlayTheme.S(2f);
             float dy = OverlayTheme.S(2f);
+            float dx = OverlayTheme.S(2f);
             float shadow = OverlayTheme.S(1f);
             for (int i = 0; i < 8; i++)
             {
-                float w = (i + 1) * dy;
+                float w = (i + 1) * dx;
                 // The extra shadow and 0.5 px cover the 1 px shadow offset and rounding.
-                sink.Add(new RectangleF(p.X, p.Y + i * dx, w + shadow + 0.5f, dx + shadow + 0.5f));
+                sink.Add(new RectangleF(p.X, p.Y + i * dy, w + shadow + 0.5f, dy + shadow + 0.5f));
             }
         }
 
@@ -870,19 +870,19 @@ namespace pdComp.UI.Overlay
         /// asset is unavailable.</summary>
         private static void DrawCursorProcedural(Graphics g, PointF p)
         {
-            float dx = OverlayTheme.S(2f);
             float dy = OverlayTheme.S(2f);
+            float dx = OverlayTheme.S(2f);
             Color shadowCol = Color.FromArgb(200, 0, 0, 0);
             for (int i = 0; i < 8; i++)
             {
-                float w = (i + 1) * dy;
+                float w = (i + 1) * dx;
                 // The shadow pass is drawn first, offset by 1 px, so the arrow covers it.
-                g.DrawRectangle(new RectangleF(p.X + OverlayTheme.S(1f), p.Y + OverlayTheme.S(1f) + i * dx, w + OverlayTheme.S(1f), dx), shadowCol);
+                g.DrawRectangle(new RectangleF(p.X + OverlayTheme.S(1f), p.Y + OverlayTheme.S(1f) + i * dy, w + OverlayTheme.S(1f), dy), shadowCol);
             }
             for (int i = 0; i < 8; i++)
             {
-                float w = (i + 1) * dy;
-                g.DrawRectangle(new RectangleF(p.X, p.Y + i * dx, w, dx),
+                float w = (i + 1) * dx;
+                g.DrawRectangle(new RectangleF(p.X, p.Y + i * dy, w, dy),
                     OverlayTheme.IsDark ? OverlayTheme.AccentLight : Color.White);
             }
         }
