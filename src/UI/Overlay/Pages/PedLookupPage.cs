@@ -777,13 +777,13 @@ namespace pdComp.UI.Overlay.Pages
             // the split ratio and widths has to be made in both places. For example, at scale 1
             // with bounds from Y 0 to 600: the toolbar ends at 54, the content area starts at 60,
             // and its height is 578 - 54 - 12 = 512.
-            var menuRect = new RectangleF(b.X, b.Y + menuH, b.Width, toolH);
+            var toolRect = new RectangleF(b.X, b.Y + menuH, b.Width, toolH);
             var statusRect = new RectangleF(b.X, b.Bottom - statusH, b.Width, statusH);
             var contentArea = new RectangleF(
                 b.X + OverlayTheme.S(6f),
-                menuRect.Bottom + OverlayTheme.S(6f),
+                toolRect.Bottom + OverlayTheme.S(6f),
                 b.Width - OverlayTheme.S(12f),
-                statusRect.Y - menuRect.Bottom - OverlayTheme.S(12f));
+                statusRect.Y - toolRect.Bottom - OverlayTheme.S(12f));
             if (contentArea.Width <= 0f || contentArea.Height <= 0f) return RectangleF.Empty;
 
             RectangleF listPane, detailPane;
@@ -807,8 +807,7 @@ namespace pdComp.UI.Overlay.Pages
             float caption = OverlayTheme.S(10f);
             var box = new RectangleF(r.X, r.Y + caption, r.Width, r.Height - caption);
             float inset = OverlayTheme.S(14f);
-            var inner = new RectangleF(box.X + inset, box.Y + inset, box.Width - inset * 2f, box.Height - inset * 2f);
-            return inner;
+            return new RectangleF(box.X + inset, box.Y + inset, box.Width - inset * 2f, box.Height - inset * 2f);
         }
 
         /// <summary>Paints the part of the bounds outside the content rect with the window face color.</summary>
@@ -942,7 +941,7 @@ namespace pdComp.UI.Overlay.Pages
                 RectangleF groupInner = OverlayUI.DrawGroupBox(g, licenseBox, "License & Permits");
                 OverlayUI.DrawTable(g, groupInner, groupInner.Y, null, new[]
                 {
-                    ("Driver license",   FormatLicense(r) as string,        (Color?)ColorFor(r.LicenseStatus)),
+                    ("Driver license",   FormatLicense(r),                  (Color?)ColorFor(r.LicenseStatus)),
                     ("Weapon permit",    r.WeaponPermitStatus.ToString(),   (Color?)ColorFor(r.WeaponPermitStatus)),
                     ("Hunting permit",   r.HuntingPermitStatus.ToString(),  (Color?)ColorFor(r.HuntingPermitStatus)),
                     ("Fishing permit",   r.FishingPermitStatus.ToString(),  (Color?)ColorFor(r.FishingPermitStatus)),
@@ -1221,14 +1220,14 @@ namespace pdComp.UI.Overlay.Pages
             float textX = r.X + r.Width * 0.37f;
             float textY = r.Y + r.Height * 0.31f;
             float rowHeight = r.Height * 0.19f;
-            float figureSize = Math.Max(OverlayTheme.S(10f), r.Height * 0.045f);
-            float labelSize = Math.Max(OverlayTheme.S(13f), r.Height * 0.068f);
+            float labelSize = Math.Max(OverlayTheme.S(10f), r.Height * 0.045f);
+            float valueSize = Math.Max(OverlayTheme.S(13f), r.Height * 0.068f);
 
-            DrawLicenseField(g, "NAME", OverlayUI.Truncate(p.FullName, 26), textX, textY, labelSize, figureSize, OverlayTheme.TextPrimary);
+            DrawLicenseField(g, "NAME", OverlayUI.Truncate(p.FullName, 26), textX, textY, valueSize, labelSize, OverlayTheme.TextPrimary);
             textY += rowHeight;
-            DrawLicenseField(g, "DOB", p.Birthday.ToString("yyyy-MM-dd"), textX, textY, labelSize, figureSize, OverlayTheme.TextPrimary);
+            DrawLicenseField(g, "DOB", p.Birthday.ToString("yyyy-MM-dd"), textX, textY, valueSize, labelSize, OverlayTheme.TextPrimary);
             textY += r.Height * 0.18f;
-            DrawLicenseField(g, "LICENSE", p.ELicenseState.ToString(), textX, textY, labelSize, figureSize, ColorForLicense(p.ELicenseState));
+            DrawLicenseField(g, "LICENSE", p.ELicenseState.ToString(), textX, textY, valueSize, labelSize, ColorForLicense(p.ELicenseState));
 
             if (p.Wanted)
             {
@@ -1401,10 +1400,10 @@ namespace pdComp.UI.Overlay.Pages
 
             var identityRows = new[]
             {
-                ("Name",    r.FullName as string,          (Color?)null),
-                ("DOB",     r.DateOfBirth?.ToString("yyyy-MM-dd") as string, (Color?)null),
+                ("Name",    r.FullName,                    (Color?)null),
+                ("DOB",     r.DateOfBirth?.ToString("yyyy-MM-dd"), (Color?)null),
                 ("Gender",  r.Gender,                       (Color?)null),
-                ("Address", OverlayUI.Truncate(r.Address ?? "—", 30) as string, (Color?)null),
+                ("Address", OverlayUI.Truncate(r.Address ?? "—", 30), (Color?)null),
             };
             var statusRows = new[]
             {
@@ -1414,12 +1413,12 @@ namespace pdComp.UI.Overlay.Pages
                                                                           (Color?)(r.IsWanted      ? OverlayTheme.Danger   : OverlayTheme.TextSecondary)),
                 ("Times stopped", r.TimesStopped.ToString(),     (Color?)null),
                 ("Prior citations", r.CitationCount.ToString(),  (Color?)null),
-                ("Advisory",      OverlayUI.Truncate(r.AdvisoryText ?? "—", 28) as string,
+                ("Advisory",      OverlayUI.Truncate(r.AdvisoryText ?? "—", 28),
                                                                           (Color?)(string.IsNullOrWhiteSpace(r.AdvisoryText) ? OverlayTheme.TextMuted : OverlayTheme.Warning)),
             };
             var licenseRows = new[]
             {
-                ("Driver license",  FormatLicense(r) as string,             (Color?)ColorFor(r.LicenseStatus)),
+                ("Driver license",  FormatLicense(r),                       (Color?)ColorFor(r.LicenseStatus)),
                 ("Weapon permit",   r.WeaponPermitStatus.ToString(),        (Color?)ColorFor(r.WeaponPermitStatus)),
                 ("Hunting permit",  r.HuntingPermitStatus.ToString(),       (Color?)ColorFor(r.HuntingPermitStatus)),
                 ("Fishing permit",  r.FishingPermitStatus.ToString(),       (Color?)ColorFor(r.FishingPermitStatus)),
@@ -1456,8 +1455,7 @@ namespace pdComp.UI.Overlay.Pages
                 }
             }
             // The page height is taken from the taller column.
-            float maxY = Math.Max(leftY, rightY);
-            offset = maxY;
+            offset = Math.Max(leftY, rightY);
 
             _detailScroll.ContentHeight = Math.Max(0f, offset - content.Y + _detailScroll.Offset);
             _detailScroll.Clamp();
