@@ -536,7 +536,7 @@ namespace pdComp.UI.Overlay.Pages
             y += OverlayTheme.S(22f);
             // The note is limited to 3 lines, the same cap WrappedTextHeight uses in DetailHeight.
             DrawWrappedTextBlock(g, BuildCourtNote(c, citation, arrest), x1, r.Right - pad, y,
-                OverlayTheme.TextSecondary, viewport, maxLines: 3);
+                OverlayTheme.TextSecondary, viewport, maxLines: MaxWrappedDetailLines);
         }
 
         private float DrawChargeLines(Rage.Graphics g, RectangleF r, float y, CourtCase c,
@@ -710,37 +710,37 @@ namespace pdComp.UI.Overlay.Pages
         {
             var arrest = LinkedArrest(c);
             var citation = LinkedCitation(c);
-            float kvH = OverlayTheme.S(10f);
-            float right = 0;
+            float height = OverlayTheme.S(10f);
+            float left = 0;
             // Wrap width for split lines is the detail width minus 14 px padding on each side, the
             // same span DrawCaseDetails passes as x..right; heights are computed with left at 0,
             // and only the width matters.
-            float labelOnlyBreak = Math.Max(0, detailWidth - OverlayTheme.S(28f));
-            kvH += OverlayTheme.S(48f) + OverlayTheme.S(12f);
+            float right = Math.Max(0, detailWidth - OverlayTheme.S(28f));
+            height += OverlayTheme.S(48f) + OverlayTheme.S(12f);
             // The compact grid stacks CASE FILE and COURTROOM (two 98 px blocks = 196), the wide
             // grid puts them side by side (104); DetailGridHeight must stay in step with the y
             // advances in DrawCaseDetails.
-            kvH += DetailGridHeight(detailWidth);
-            kvH += OverlayTheme.S(20f);
-            kvH += WrappedSplitLineHeight(right, labelOnlyBreak, "Case outcome",
+            height += DetailGridHeight(detailWidth);
+            height += OverlayTheme.S(20f);
+            height += WrappedSplitLineHeight(left, right, "Case outcome",
                 c.Outcome == CaseOutcome.Unknown ? "PENDING" : c.Outcome.ToString().ToUpperInvariant());
-            kvH += WrappedSplitLineHeight(right, labelOnlyBreak, "Sentence",
+            height += WrappedSplitLineHeight(left, right, "Sentence",
                 string.IsNullOrWhiteSpace(c.Sentence) ? "Pending" : c.Sentence);
-            kvH += OverlayTheme.S(6f);
-            kvH += OverlayTheme.S(20f) + ChargeLinesHeight(c, citation, arrest, labelOnlyBreak);
+            height += OverlayTheme.S(6f);
+            height += OverlayTheme.S(20f) + ChargeLinesHeight(c, citation, arrest, right);
             string courtReviewSummary = CourtReviewSummary(c);
-            if (!string.IsNullOrWhiteSpace(courtReviewSummary)) kvH += OverlayTheme.S(6f) + OverlayTheme.S(20f)
+            if (!string.IsNullOrWhiteSpace(courtReviewSummary)) height += OverlayTheme.S(6f) + OverlayTheme.S(20f)
                 + WrappedTextHeight(courtReviewSummary, detailWidth - OverlayTheme.S(28f), 2);
-            if (arrest?.Evidence != null && arrest.Evidence.Count > 0) kvH += OverlayTheme.S(6f) + OverlayTheme.S(20f)
-                + EvidenceLinesHeight(c, arrest, labelOnlyBreak);
-            if (HasPostDispositionFlags(c)) kvH += OverlayTheme.S(6f) + OverlayTheme.S(20f) + PostDispositionHeight(c, labelOnlyBreak);
-            if (c.Timeline != null && c.Timeline.Count > 0) kvH += OverlayTheme.S(6f) + OverlayTheme.S(20f) + TimelineLinesHeight(c, labelOnlyBreak);
-            kvH += OverlayTheme.S(6f) + OverlayTheme.S(22f)
+            if (arrest?.Evidence != null && arrest.Evidence.Count > 0) height += OverlayTheme.S(6f) + OverlayTheme.S(20f)
+                + EvidenceLinesHeight(c, arrest, right);
+            if (HasPostDispositionFlags(c)) height += OverlayTheme.S(6f) + OverlayTheme.S(20f) + PostDispositionHeight(c, right);
+            if (c.Timeline != null && c.Timeline.Count > 0) height += OverlayTheme.S(6f) + OverlayTheme.S(20f) + TimelineLinesHeight(c, right);
+            height += OverlayTheme.S(6f) + OverlayTheme.S(22f)
                 + WrappedTextHeight(BuildCourtNote(c, citation, arrest), detailWidth - OverlayTheme.S(28f),
-                    maxLines: 3);
+                    maxLines: MaxWrappedDetailLines);
             // The extra 18 px is bottom padding below the court note, so the next row's gap starts
             // clear of the detail card.
-            return kvH + OverlayTheme.S(18f);
+            return height + OverlayTheme.S(18f);
         }
 
         /// <summary>
@@ -1162,8 +1162,8 @@ namespace pdComp.UI.Overlay.Pages
             float labelW, valueW, valueX;
             SplitLineColumns(left, right, out labelW, out valueW, out valueX);
             float lineH = OverlayTheme.SizeSmall + OverlayTheme.S(4f);
-            var labelLines = LimitedLines(label, labelW, maxLines: 3);
-            var valueLines = LimitedLines(value, valueW, maxLines: 3);
+            var labelLines = LimitedLines(label, labelW, maxLines: MaxWrappedDetailLines);
+            var valueLines = LimitedLines(value, valueW, maxLines: MaxWrappedDetailLines);
             // At least one line is reserved even when both label and value are empty, so every
             // entry takes a row.
             int count = Math.Max(1, Math.Max(labelLines.Count, valueLines.Count));
@@ -1197,8 +1197,8 @@ namespace pdComp.UI.Overlay.Pages
         {
             float labelW, valueW, valueX;
             SplitLineColumns(left, right, out labelW, out valueW, out valueX);
-            int labelLines = LimitedLines(label, labelW, maxLines: 3).Count;
-            int valueLines = LimitedLines(value, valueW, maxLines: 3).Count;
+            int labelLines = LimitedLines(label, labelW, maxLines: MaxWrappedDetailLines).Count;
+            int valueLines = LimitedLines(value, valueW, maxLines: MaxWrappedDetailLines).Count;
             int count = Math.Max(1, Math.Max(labelLines, valueLines));
             return (OverlayTheme.SizeSmall + OverlayTheme.S(4f)) * count + OverlayTheme.S(3f);
         }
