@@ -15,7 +15,7 @@ namespace pdComp.UI.Overlay.Pages
         public static CatalogTypography From(Config.PluginConfig config)
         {
             // A missing config uses 0.9; the value is kept within 0.7 to 1.25.
-            double scale = Clamp(config?.CatalogFontScale ?? 0.9d, 0.7d, 1.25d);
+            double scale = Clamp(config?.CatalogFontScale ?? Config.PluginConfig.DefaultCatalogFontScale, Config.PluginConfig.MinCatalogFontScale, Config.PluginConfig.MaxCatalogFontScale);
             return new CatalogTypography((float)scale);
         }
 

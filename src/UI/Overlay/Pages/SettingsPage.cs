@@ -441,7 +441,7 @@ namespace pdComp.UI.Overlay.Pages
                         ToggleRow("Dark mode", () => _config.DarkMode, delegate(bool v) { _config.DarkMode = v; }),
                         ToggleRow("Hide text below cursor", () => _config.HideTextBelowCursor, delegate(bool v) { _config.HideTextBelowCursor = v; }),
                         ToggleRow("Clock uses game time", () => _config.ClockUsesGameTime, delegate(bool v) { _config.ClockUsesGameTime = v; }),
-                        DoubleRow("Catalog font scale", _config.CatalogFontScale, delegate(double v) { _config.CatalogFontScale = Clamp(v, 0.7, 1.25); }, "x", 0.7, 1.25),
+                        DoubleRow("Catalog font scale", _config.CatalogFontScale, delegate(double v) { _config.CatalogFontScale = Clamp(v, PluginConfig.MinCatalogFontScale, PluginConfig.MaxCatalogFontScale); }, "x", PluginConfig.MinCatalogFontScale, PluginConfig.MaxCatalogFontScale),
                         ToggleRow("Fullscreen desktop", () => _config.DesktopFullscreen, delegate(bool v) { _config.DesktopFullscreen = v; }),
                         TextRow("Desktop wallpaper", _config.DesktopWallpaper ?? string.Empty, delegate(string v) { _config.DesktopWallpaper = v; }),
                         TextRow("Desktop bezel", _config.DesktopBezel ?? string.Empty, delegate(string v) { _config.DesktopBezel = v; }),
@@ -623,8 +623,8 @@ namespace pdComp.UI.Overlay.Pages
             string trimmed = value.Trim();
             if (trimmed.Equals("None", StringComparison.OrdinalIgnoreCase))
                 return "None";
-            // A result of -1 from Resolve marks an unknown button name.
-            if (ControllerButton.Resolve(trimmed) == -1)
+            // None from Resolve marks an unknown button name.
+            if (ControllerButton.Resolve(trimmed) == ControllerButton.None)
             {
                 Fail("Unknown controller button: " + trimmed);
                 return null;
