@@ -829,12 +829,12 @@ namespace pdComp.UI.Overlay.Pages
             currentY += menuRect.Height;
 
             var toolbarRect = new RectangleF(b.X, currentY, b.Width, OverlayTheme.S(34));
-            string charactersButtonLabel = _mode == Mode.Catalog ? "Back"
+            string chargeButtonLabel = _mode == Mode.Catalog ? "Back"
                 : _mode == Mode.ChargeDetails ? "Back"
                 : _mode == Mode.EvidenceLink ? "Back"
                 : _mode == Mode.StpEvidence ? "Back"
                 : "Add Charge";
-            ToolbarIcon characterIcon = _mode == Mode.Form ? ToolbarIcon.Add : ToolbarIcon.Back;
+            ToolbarIcon chargeButtonIcon = _mode == Mode.Form ? ToolbarIcon.Add : ToolbarIcon.Back;
             // Save is enabled on the catalog page when either the draft or the pending ticks have
             // a charge, because SubmitFromCurrentMode merges them first.
             bool saveEnabled = (_mode == Mode.Form && _draft.Charges.Count > 0)
@@ -844,7 +844,7 @@ namespace pdComp.UI.Overlay.Pages
                 ToolbarButton.Of("Save", ToolbarIcon.Save, saveEnabled),
                 ToolbarButton.Of("Cancel", ToolbarIcon.Cancel, true),
                 ToolbarButton.Sep,
-                ToolbarButton.Of(charactersButtonLabel, characterIcon, true),
+                ToolbarButton.Of(chargeButtonLabel, chargeButtonIcon, true),
                 ToolbarButton.Sep,
                 ToolbarButton.Of("Print", ToolbarIcon.Print, false),
                 ToolbarButton.Of("Help", ToolbarIcon.Help, true)
@@ -853,11 +853,11 @@ namespace pdComp.UI.Overlay.Pages
 
             var statusRect = new RectangleF(b.X, b.Bottom - OverlayTheme.S(22), b.Width, OverlayTheme.S(22));
             // Only public felonies are counted for the status bar.
-            int feloniesQuick = _draft.Charges.Count(IsPublicFelony);
-            int pendingQuick = _mode == Mode.Catalog ? _selectedCatalogCharges.Count : 0;
-            string statusText = pendingQuick > 0
-                ? string.Format("{0} added + {1} selected   {2}", _draft.Charges.Count, pendingQuick, Localization.ChargeTerms.FelonyCount(feloniesQuick))
-                : string.Format("{0} charge{1}   {2}", _draft.Charges.Count, _draft.Charges.Count == 1 ? string.Empty : "s", Localization.ChargeTerms.FelonyCount(feloniesQuick));
+            int felonyCount = _draft.Charges.Count(IsPublicFelony);
+            int pendingCount = _mode == Mode.Catalog ? _selectedCatalogCharges.Count : 0;
+            string statusText = pendingCount > 0
+                ? string.Format("{0} added + {1} selected   {2}", _draft.Charges.Count, pendingCount, Localization.ChargeTerms.FelonyCount(felonyCount))
+                : string.Format("{0} charge{1}   {2}", _draft.Charges.Count, _draft.Charges.Count == 1 ? string.Empty : "s", Localization.ChargeTerms.FelonyCount(felonyCount));
             Win2kChrome.DrawStatusBar(g, statusRect, new[]
             {
                 _mode == Mode.Catalog ? "Catalog" : _mode == Mode.ChargeDetails ? "Details" : _mode == Mode.EvidenceLink ? "Evidence" : _mode == Mode.StpEvidence ? "STP Evidence" : "Form",
@@ -1037,8 +1037,7 @@ namespace pdComp.UI.Overlay.Pages
             if (_draft.Charges.Count == 0)
             {
                 string noneMsg = Localization.L.Source("(no charges added - click + ADD CHARGE)");
-                float noneT = OverlayTheme.SizeBody;
-                noneMsg = OverlayUI.TruncateToWidth(noneMsg, OverlayTheme.FontUI, noneT, Math.Max(0f, viewport.Width));
+                noneMsg = OverlayUI.TruncateToWidth(noneMsg, OverlayTheme.FontUI, OverlayTheme.SizeBody, Math.Max(0f, viewport.Width));
                 DrawTextIfFullyVisible(g, noneMsg, OverlayTheme.FontUI, OverlayTheme.SizeBody,
                     new PointF(viewport.X, visCursor), OverlayTheme.TextMuted, viewport);
                 visCursor += OverlayTheme.S(36);
@@ -1415,9 +1414,9 @@ namespace pdComp.UI.Overlay.Pages
             for (int i = _scrollOffset; i < entries.Count && curY < listRect.Bottom - OverlayTheme.S(4); i++)
             {
                 var e = entries[i];
-                float cy = e.isHeader ? headerH : rowH;
-                if (curY + cy > listRect.Bottom) break;
-                var rect = new RectangleF(listRect.X, curY, listRect.Width, cy);
+                float entryH = e.isHeader ? headerH : rowH;
+                if (curY + entryH > listRect.Bottom) break;
+                var rect = new RectangleF(listRect.X, curY, listRect.Width, entryH);
 
                 if (e.isHeader)
                 {
@@ -1496,8 +1495,8 @@ namespace pdComp.UI.Overlay.Pages
                         descRight = detailsRect.X - OverlayTheme.S(8);
                     }
 
-                    string selectedMark = hasDetailPrompt ? "  + details" : string.Empty;
-                    string desc = OverlayUI.TruncateToWidth((it.Description ?? string.Empty) + selectedMark, OverlayTheme.FontUI, catalogType.BodySize,
+                    string detailsHint = hasDetailPrompt ? "  + details" : string.Empty;
+                    string desc = OverlayUI.TruncateToWidth((it.Description ?? string.Empty) + detailsHint, OverlayTheme.FontUI, catalogType.BodySize,
                                                Math.Max(0f, descRight - contentLeft));
                     OverlayUI.DrawTextMasked(g, desc, OverlayTheme.FontUI, catalogType.BodySize,
                         new PointF(contentLeft, rect.Y + catalogType.BodyY), OverlayTheme.TextPrimary);
@@ -1518,7 +1517,7 @@ namespace pdComp.UI.Overlay.Pages
 
                     _rowHits.Add(new RowHit { IsHeader = false, Category = e.cat, Item = it, Rect = rect, DetailsRect = detailsRect });
                 }
-                curY += cy + rowGap;
+                curY += entryH + rowGap;
             }
 
             if (entries.Count > visibleRows)
