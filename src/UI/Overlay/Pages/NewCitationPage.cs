@@ -681,11 +681,11 @@ namespace pdComp.UI.Overlay.Pages
             }
             else
             {
-                var sz = L.Format("citation.total_fine", "TOTAL  ${0:0}", total);
-                sz = OverlayUI.TruncateToWidth(sz, OverlayTheme.FontUI,
+                var totalLabel = L.Format("citation.total_fine", "TOTAL  ${0:0}", total);
+                totalLabel = OverlayUI.TruncateToWidth(totalLabel, OverlayTheme.FontUI,
                     OverlayTheme.SizeSubheading, Math.Max(0f, b.Width - 2 * pad));
-                var measure = Graphics.MeasureText(sz, OverlayTheme.FontUI, OverlayTheme.SizeSubheading);
-                OverlayUI.DrawTextMasked(g, sz, OverlayTheme.FontUI, OverlayTheme.SizeSubheading,
+                var measure = Graphics.MeasureText(totalLabel, OverlayTheme.FontUI, OverlayTheme.SizeSubheading);
+                OverlayUI.DrawTextMasked(g, totalLabel, OverlayTheme.FontUI, OverlayTheme.SizeSubheading,
                     new PointF(b.Right - pad - measure.Width, y + OverlayTheme.S(6f)),
                     OverlayTheme.AccentLight);
             }
@@ -695,22 +695,22 @@ namespace pdComp.UI.Overlay.Pages
             float btnGap = OverlayTheme.S(12f);
             // In stacked mode the four buttons form a 2x2 grid, so the top row is raised by a
             // second button height plus a gap.
-            float attentionY = b.Bottom - pad - (stackFields ? (btnH * 2 + btnGap) : btnH);
-            float attentionW = stackFields
+            float buttonY = b.Bottom - pad - (stackFields ? (btnH * 2 + btnGap) : btnH);
+            float buttonW = stackFields
                 ? (b.Width - 2 * pad - btnGap) / 2f
                 : (b.Width - 2 * pad - 3 * btnGap) / 4f;
-            _hitAddCharge = new RectangleF(b.X + pad, attentionY, attentionW, btnH);
+            _hitAddCharge = new RectangleF(b.X + pad, buttonY, buttonW, btnH);
             OverlayUI.DrawButton(g, _hitAddCharge,
                 "+ ADD CHARGE", cursor);
-            _hitSubmit = new RectangleF(_hitAddCharge.Right + btnGap, attentionY, attentionW, btnH);
+            _hitSubmit = new RectangleF(_hitAddCharge.Right + btnGap, buttonY, buttonW, btnH);
             OverlayUI.DrawButton(g, _hitSubmit, "SUBMIT CITATION", cursor, OverlayTheme.Success);
-            float resetY = stackFields ? attentionY + btnH + btnGap : attentionY;
-            _hitReset = new RectangleF(stackFields ? b.X + pad : (_hitSubmit.Right + btnGap), resetY, attentionW, btnH);
+            float resetY = stackFields ? buttonY + btnH + btnGap : buttonY;
+            _hitReset = new RectangleF(stackFields ? b.X + pad : (_hitSubmit.Right + btnGap), resetY, buttonW, btnH);
             OverlayUI.DrawButton(g, _hitReset,
                 "RESET FORM", cursor, OverlayTheme.Warning);
             var clearRect = stackFields
-                ? new RectangleF(_hitReset.Right + btnGap, resetY, attentionW, btnH)
-                : new RectangleF(_hitReset.Right + btnGap, resetY, attentionW, btnH);
+                ? new RectangleF(_hitReset.Right + btnGap, resetY, buttonW, btnH)
+                : new RectangleF(_hitReset.Right + btnGap, resetY, buttonW, btnH);
             _clearCallDataButton.Draw(g, clearRect, cursor);
         }
 
@@ -945,10 +945,10 @@ namespace pdComp.UI.Overlay.Pages
                     // The thumb is at least 20 scaled units tall; for example, 12 of 48 entries in
                     // a 400 track gives 100.
                     float bh = Math.Max(OverlayTheme.S(20f), ch * visible / entries.Count);
-                    float maxNeg = entries.Count - visible;
+                    float maxOffset = entries.Count - visible;
                     float by = area.Y + OverlayTheme.S(8f)
-                        + (maxNeg > 0
-                            ? (ch - bh) * scrollOffset / maxNeg
+                        + (maxOffset > 0
+                            ? (ch - bh) * scrollOffset / maxOffset
                             : 0f);
                     OverlayUI.FillMasked(g,
                         new RectangleF(area.Right - OverlayTheme.S(4f),
