@@ -132,8 +132,7 @@ namespace pdComp.UI.Overlay.Pages
                     continue;
                 }
 
-                RectangleF rect = hit.Bounds;
-                if (rect.Contains(cursor) && hit.Label == "Refresh")
+                if (hit.Bounds.Contains(cursor) && hit.Label == "Refresh")
                 {
                     Refresh();
                     return;

@@ -105,8 +105,7 @@ namespace pdComp.UI.Overlay.Pages
             // nothing, and the rectangles use the scroll offset of that frame.
             foreach (RowHit hit in _rowHits)
             {
-                RectangleF b = hit.Bounds;
-                if (!b.Contains(cursor))
+                if (!hit.Bounds.Contains(cursor))
                     continue;
                 // A row with no edit action swallows the click so it does not fall through to
                 // anything else.
