@@ -155,8 +155,8 @@ namespace pdComp.UI.Overlay.Pages
                 {
                     if (r.Contains(cursor))
                     {
-                        var line = _callContext?.SnapshotForCallout(id) ?? new CallContextSnapshot();
-                        StartDraft(GeneralReportType.Incident, line);
+                        var snapshot = _callContext?.SnapshotForCallout(id) ?? new CallContextSnapshot();
+                        StartDraft(GeneralReportType.Incident, snapshot);
                         return;
                     }
                 }

@@ -345,7 +345,7 @@ namespace pdComp.UI.Overlay.Pages
         private void PlayLookupOutcomeSound(VehicleRecord r, string plate)
         {
             // The order is: no record gives Denied; stolen or BOLO gives BoloHit; a registration
-            // or insurance problem gives InvoiceDue; otherwise Success.
+            // or insurance problem gives Alert; otherwise LookupHit.
             if (r == null) { SoundService.Play(PdSound.Denied); return; }
             bool bolo = HasBolo(r);
             if (r.IsStolen || bolo) { SoundService.Play(PdSound.BoloHit); return; }
@@ -526,17 +526,17 @@ namespace pdComp.UI.Overlay.Pages
                         // The X offset mirrors the toolbar button layout: a 6px left pad, a 16px
                         // icon and a 4px gap, all scaled. If the toolbar layout changes, the cover
                         // rect will no longer hide the original caption.
-                        float btnX = t.Bounds.X + OverlayTheme.S(6f) + iconWH + OverlayTheme.S(4f);
-                        float btnY = OverlayUI.CenterTextY(t.Bounds, boloLabel, OverlayTheme.FontUI, OverlayTheme.SizeSmall);
-                        float btnWXLocal = t.Bounds.Right - btnX - OverlayTheme.S(6f);
+                        float captionX = t.Bounds.X + OverlayTheme.S(6f) + iconWH + OverlayTheme.S(4f);
+                        float captionY = OverlayUI.CenterTextY(t.Bounds, boloLabel, OverlayTheme.FontUI, OverlayTheme.SizeSmall);
+                        float captionW = t.Bounds.Right - captionX - OverlayTheme.S(6f);
                         // The cover is inset 2px top and bottom so the button bevel stays visible.
                         // It is widened by 1px on each side to hide anti-aliased caption edges.
-                        RectangleF cover = new RectangleF(btnX - 1f, t.Bounds.Y + 2f, btnWXLocal + 2f, t.Bounds.Height - 4f);
+                        RectangleF cover = new RectangleF(captionX - 1f, t.Bounds.Y + 2f, captionW + 2f, t.Bounds.Height - 4f);
                         // The cover color follows hover so it matches the button face the toolbar
                         // drew underneath.
                         OverlayUI.FillMasked(g, cover, t.Bounds.Contains(cursor) ? OverlayTheme.ToolbarCoverHover : OverlayTheme.ButtonFace);
                         OverlayUI.DrawTextMasked(g, boloLabel, OverlayTheme.FontUI, OverlayTheme.SizeSmall,
-                            new PointF(btnX, btnY), OverlayTheme.ChromeText);
+                            new PointF(captionX, captionY), OverlayTheme.ChromeText);
                     }
                 }
             }
