@@ -31,8 +31,7 @@ namespace pdComp.Integration
 
         public static void LogSelectedProvider(IRecordProvider provider)
         {
-            var name = ProviderName(provider);
-            Game.LogTrivial("[pdComp]   Selected integration: " + name);
+            Game.LogTrivial("[pdComp]   Selected integration: " + ProviderName(provider));
         }
 
         private struct DependencyProbe

@@ -169,7 +169,7 @@ namespace pdComp.Tracking
                 // Entries with handle 0 never got a native slot and need no unregister.
                 if (entry.Handle > 0)
                 {
-                    try { NativeFunction.CallByName<int>("UNREGISTER_PEDHEADSHOT", (int)entry.Handle); } catch { }
+                    try { NativeFunction.CallByName<int>("UNREGISTER_PEDHEADSHOT", entry.Handle); } catch { }
                 }
             }
         }
@@ -296,7 +296,7 @@ namespace pdComp.Tracking
                 }
 
                 bool valid;
-                try { valid = NativeFunction.CallByName<bool>("IS_PEDHEADSHOT_VALID", (int)entry.Handle); }
+                try { valid = NativeFunction.CallByName<bool>("IS_PEDHEADSHOT_VALID", entry.Handle); }
                 catch { valid = false; }
 
                 // Each native check that throws counts as "not yet" and is retried on the next
@@ -309,7 +309,7 @@ namespace pdComp.Tracking
                 }
 
                 bool ready;
-                try { ready = NativeFunction.CallByName<bool>("IS_PEDHEADSHOT_READY", (int)entry.Handle); }
+                try { ready = NativeFunction.CallByName<bool>("IS_PEDHEADSHOT_READY", entry.Handle); }
                 catch { ready = false; }
 
                 if (!ready)
@@ -320,7 +320,7 @@ namespace pdComp.Tracking
                 }
 
                 IntPtr ptr;
-                try { ptr = NativeFunction.CallByName<IntPtr>("GET_PEDHEADSHOT_TXD_STRING", (int)entry.Handle); }
+                try { ptr = NativeFunction.CallByName<IntPtr>("GET_PEDHEADSHOT_TXD_STRING", entry.Handle); }
                 catch { ptr = IntPtr.Zero; }
 
                 if (ptr == IntPtr.Zero)
@@ -375,7 +375,7 @@ namespace pdComp.Tracking
             // limited headshot slots.
             if (handle > 0)
             {
-                try { NativeFunction.CallByName<int>("UNREGISTER_PEDHEADSHOT", (int)handle); } catch { }
+                try { NativeFunction.CallByName<int>("UNREGISTER_PEDHEADSHOT", handle); } catch { }
             }
 
             Game.LogTrivial(string.Format(
