@@ -7,7 +7,7 @@ using pdComp.Data.Models;
 
 namespace pdComp.Integration
 {
-    // K5: pdComp/CDF -> PR bridge. When the player prints and issues a CDF
+    // pdComp/CDF -> PR bridge. When the player prints and issues a CDF
     // citation, hands the same line items to PolicingRedefined's native in-game
     // citation so PR records it without the player maintaining two tickets.
     //

@@ -99,7 +99,7 @@ namespace pdComp.Tracking {
             MarkRecord(record);
         }
 
-        /// <summary>True when LSPDFR reported this plate via OnCalloutInterfaceAlpr, not our periodic ALPR scan.</summary>
+        /// <summary>True when Callout Interface reported this plate through its plate check, not our periodic ALPR scan.</summary>
         public bool IsCalloutInterfaceAlpr(string plate) {
             if (string.IsNullOrWhiteSpace(plate)) return false;
             return _calloutInterfaceAlprPlates.Contains(plate.Trim());
