@@ -449,11 +449,11 @@ namespace pdComp.Court {
                     return "Probation, no jail" + $" + ${dismissedFine:0} fine";
                 }
 
-                string js;
+                string sentence;
                 if (maxTier <= 1) {
-                    js = "Citation sustained, no jail";
+                    sentence = "Citation sustained, no jail";
                     var fine = Math.Round((decimal)_rng.Next(100, 700) * (decimal)reduce);
-                    return js + $" + ${fine:0} fine";
+                    return sentence + $" + ${fine:0} fine";
                 }
 
                 if (maxTier == 2) {
@@ -469,10 +469,10 @@ namespace pdComp.Court {
                     // and 6 enhancement months at reduce 1 give 20 months, shown as "1 year".
                     var months = Math.Max(2, (int)Math.Round((_rng.Next(8, 28) + weightSum / 4.0 + enhancementSum) * reduce));
                     var fine = Math.Round((decimal)_rng.Next(750, 3500) * (decimal)reduce);
-                    js = months >= 12
+                    sentence = months >= 12
                         ? $"{Math.Max(1, months / 12)} year" + (months / 12 == 1 ? "" : "s") + " county jail / felony probation"
                         : $"{months} months county jail / felony probation";
-                    return js + $" + ${fine:0} fine";
+                    return sentence + $" + ${fine:0} fine";
                 }
 
                 if (maxTier == 4) {

@@ -220,9 +220,9 @@ namespace pdComp.Integration
                     _vehicles?.Tag(entity, calloutInterfaceAlpr: true);
                     // The record's own plate is preferred over the live entity's plate. A snapshot
                     // is taken only when that plate has an active BOLO.
-                    var plate0 = GetString(record, "LicensePlate") ?? entity.LicensePlate;
-                    if (_bolos != null && _bolos.IsActive(plate0))
-                        _bolos.CaptureVehicleSnapshot(plate0, entity);
+                    var recordPlate = GetString(record, "LicensePlate") ?? entity.LicensePlate;
+                    if (_bolos != null && _bolos.IsActive(recordPlate))
+                        _bolos.CaptureVehicleSnapshot(recordPlate, entity);
                 }
 
                 var owner = GetProperty<LSPD_First_Response.Engine.Scripting.Entities.Persona>(record, "OwnerPersona");
@@ -581,8 +581,8 @@ namespace pdComp.Integration
             // like "X | X".
             if (!string.IsNullOrWhiteSpace(make) && !parts.Contains(make)) parts.Insert(0, make);
             if (owner != null) parts.Add(("Owner " + owner.Forename + " " + owner.Surname).Trim());
-            var plate = string.Join(" | ", parts.Where(p => !string.IsNullOrWhiteSpace(p)));
-            return string.IsNullOrWhiteSpace(plate) ? "Vehicle check" : plate;
+            var summary = string.Join(" | ", parts.Where(p => !string.IsNullOrWhiteSpace(p)));
+            return string.IsNullOrWhiteSpace(summary) ? "Vehicle check" : summary;
         }
 
         private static string BuildAlprDetail(bool activeBolo, string boloSummary)

@@ -202,14 +202,14 @@ namespace pdComp.Integration
         /// </summary>
         internal static EvidenceItem ConvertSearchItem(SearchItem item, string subject, string foundOn = "Subject")
         {
-            string rawValue = CleanSearchItemValue(item?.Value);
-            if (string.IsNullOrWhiteSpace(rawValue)) return null;
+            string cleanedValue = CleanSearchItemValue(item?.Value);
+            if (string.IsNullOrWhiteSpace(cleanedValue)) return null;
             EvidenceKind kind = KindFor(item);
 
             return new EvidenceItem
             {
                 SubjectFullName = subject,
-                Description = rawValue,
+                Description = cleanedValue,
                 Kind = kind,
                 Strength = StrengthFor(item, kind),
                 RequiresAnalysis = RequiresAnalysis(kind),

@@ -107,9 +107,9 @@ namespace pdComp.Integration
 
                 // The target method must have the signature (string, object[]). Otherwise
                 // Expression.Call throws, and the catch logs it and returns null.
-                MethodInfo target2 = target?.GetType().GetMethod(methodName,
+                MethodInfo handlerMethod = target?.GetType().GetMethod(methodName,
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (target2 == null) return null;
+                if (handlerMethod == null) return null;
 
                 // Each argument is boxed to object, so value-type event parameters also fit into
                 // the object array.
@@ -121,7 +121,7 @@ namespace pdComp.Integration
                 // events and still tell them apart.
                 MethodCallExpression call = Expression.Call(
                     Expression.Constant(target),
-                    target2,
+                    handlerMethod,
                     Expression.Constant(eventName),
                     argsExpr);
 

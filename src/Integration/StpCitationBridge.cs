@@ -339,9 +339,9 @@ namespace pdComp.Integration
 
                 // Upper-body secondary animations leave the current primary tasks, such as the
                 // turn, in place.
-                const AnimationFlags legacyProp = AnimationFlags.UpperBodyOnly | AnimationFlags.SecondaryTask;
-                officer.Tasks.PlayAnimation(dictionary, OfficerHandoffAnimation, 8.0f, legacyProp);
-                suspect.Tasks.PlayAnimation(dictionary, SuspectHandoffAnimation, 8.0f, legacyProp);
+                const AnimationFlags upperBodySecondary = AnimationFlags.UpperBodyOnly | AnimationFlags.SecondaryTask;
+                officer.Tasks.PlayAnimation(dictionary, OfficerHandoffAnimation, 8.0f, upperBodySecondary);
+                suspect.Tasks.PlayAnimation(dictionary, SuspectHandoffAnimation, 8.0f, upperBodySecondary);
                 // Gives the give-take clips time to play before the secondary task is cleared.
                 GameFiber.Wait(1800);
 

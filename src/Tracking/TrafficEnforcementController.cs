@@ -185,8 +185,8 @@ namespace pdComp.Tracking
         private void TickScanners()
         {
             var now = DateTime.UtcNow;
-            bool awake = IsPoliceActivityActive();
-            if (!awake)
+            bool policeActive = IsPoliceActivityActive();
+            if (!policeActive)
             {
                 _alprActivityOverride = false;
                 _radarActivityOverride = false;
@@ -195,8 +195,8 @@ namespace pdComp.Tracking
             // While police activity is active, a scanner runs only if the user has overridden the
             // suspension. The overrides are cleared as soon as activity ends, so the next incident
             // suspends again.
-            var runAlpr = _config.AlprEnabled && _alprUserEnabled && (!awake || _alprActivityOverride);
-            var runRadar = _config.RadarEnabled && _radarUserEnabled && (!awake || _radarActivityOverride);
+            var runAlpr = _config.AlprEnabled && _alprUserEnabled && (!policeActive || _alprActivityOverride);
+            var runRadar = _config.RadarEnabled && _radarUserEnabled && (!policeActive || _radarActivityOverride);
 
             if (!runRadar)
             {
@@ -1354,14 +1354,14 @@ namespace pdComp.Tracking
 
         private static void Normalize2D(ref float x, ref float y)
         {
-            var len = x * x + y * y;
+            var lengthSquared = x * x + y * y;
             // A near-zero vector is left as is rather than divided by a tiny length. The
             // projections then shrink toward zero instead of blowing up.
-            if (len <= 0.0001f)
+            if (lengthSquared <= 0.0001f)
             {
                 return;
             }
-            var length = (float)Math.Sqrt(len);
+            var length = (float)Math.Sqrt(lengthSquared);
             x /= length;
             y /= length;
         }
