@@ -46,7 +46,8 @@ namespace pdComp.Data
         }
 
         /// <summary>
-        /// Make and Model both fall back to the game model name when CDF leaves them blank.
+        /// Make falls back to the game's manufacturer and Model to the game model name when CDF
+        /// leaves them blank.
         /// </summary>
         public VehicleRecord GetVehicleRecord(Vehicle vehicle)
         {
@@ -59,7 +60,7 @@ namespace pdComp.Data
             {
                 LicensePlate = vehicle.LicensePlate,
                 Vin = data.Vin?.Number,
-                Make = !string.IsNullOrWhiteSpace(data.Make) ? data.Make : (vehicle as Entity).Model.Name,
+                Make = !string.IsNullOrWhiteSpace(data.Make) ? data.Make : VanillaRecordProvider.MakeName(vehicle),
                 Model = !string.IsNullOrWhiteSpace(data.Model) ? data.Model : (vehicle as Entity).Model.Name,
                 Color = !string.IsNullOrWhiteSpace(data.PrimaryColor) ? data.PrimaryColor : ColorNamer.Name(vehicle.PrimaryColor),
                 SecondaryColor = data.SecondaryColor,

@@ -1,6 +1,7 @@
 using System;
 using LSPD_First_Response.Mod.API;
 using Rage;
+using Rage.Native;
 using pdComp.Data.Models;
 
 namespace pdComp.Data
@@ -38,7 +39,7 @@ namespace pdComp.Data
             return new VehicleRecord
             {
                 LicensePlate = vehicle.LicensePlate,
-                Make         = vehicle.Model.Name,
+                Make         = MakeName(vehicle),
                 Model        = vehicle.Model.Name,
                 Color        = ColorNamer.Name(vehicle.PrimaryColor),
                 IsStolen     = vehicle.IsStolen,
@@ -90,6 +91,16 @@ namespace pdComp.Data
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// The manufacturer named in the game's model data (for example "Bravado"), so that Make is
+        /// not a copy of the model; null when the model names none.
+        /// </summary>
+        internal static string MakeName(Vehicle vehicle)
+        {
+            string label = NativeFunction.Natives.GET_MAKE_NAME_FROM_VEHICLE_MODEL<string>(vehicle.Model.Hash);
+            return string.IsNullOrWhiteSpace(label) ? null : Game.GetLocalizedString(label);
         }
 
         internal static DocumentStatus MapLicense(LSPD_First_Response.Engine.Scripting.Entities.ELicenseState s)

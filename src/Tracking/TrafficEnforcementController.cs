@@ -1192,7 +1192,7 @@ namespace pdComp.Tracking
             return new Data.Models.VehicleRecord
             {
                 LicensePlate = CleanPlate(vehicle.LicensePlate),
-                Make = vehicle.Model.Name,
+                Make = Data.VanillaRecordProvider.MakeName(vehicle),
                 Model = vehicle.Model.Name,
                 Color = Data.ColorNamer.Name(vehicle.PrimaryColor),
                 SecondaryColor = Data.ColorNamer.Name(vehicle.SecondaryColor),
@@ -1474,7 +1474,7 @@ namespace pdComp.Tracking
             var modelRaw = record?.Model;
             if (string.IsNullOrWhiteSpace(makeRaw) && vehicle != null && vehicle.Exists())
             {
-                makeRaw = vehicle.Model.Name;
+                makeRaw = Data.VanillaRecordProvider.MakeName(vehicle);
             }
             if (string.IsNullOrWhiteSpace(modelRaw) && vehicle != null && vehicle.Exists())
             {

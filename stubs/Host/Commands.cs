@@ -49,7 +49,8 @@ namespace GameHost
 
                 case "vehicle":
                     var flags = words.Skip(3).Select(w => w.ToLowerInvariant()).ToArray();
-                    RageHost.AddVehicle(Arg(words, 1), Arg(words, 2), police: flags.Contains("police"), stolen: flags.Contains("stolen"));
+                    string make = words.Skip(3).FirstOrDefault(w => w.StartsWith("make=", StringComparison.OrdinalIgnoreCase))?.Substring(5);
+                    RageHost.AddVehicle(Arg(words, 1), Arg(words, 2), police: flags.Contains("police"), stolen: flags.Contains("stolen"), make: make);
                     return true;
 
                 case "enter":

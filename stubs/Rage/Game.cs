@@ -65,6 +65,9 @@ namespace Rage
             }
         }
 
+        /// <summary>A text label's text: the host declares makes by their text, so a label reads as itself.</summary>
+        public static string GetLocalizedString(string labelName) => labelName;
+
         /// <summary>Loads the image file (a copy, so the file is not kept open).</summary>
         public static Texture CreateTextureFromFile(string filePath)
         {

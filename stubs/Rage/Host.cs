@@ -47,12 +47,14 @@ namespace Rage
             return new Ped(new Model(model), position ?? NextSpot(3f), heading) { Forename = forename, Surname = surname };
         }
 
-        /// <summary>Declares what a vehicle model is; a police model is an emergency vehicle too.</summary>
-        internal static void DefineVehicleModel(string name, bool police = false, bool emergency = false, bool bike = false, bool bicycle = false, bool quadBike = false)
+        /// <summary>Declares what a vehicle model is; a police model is an emergency vehicle too. With no make, one declared before stays.</summary>
+        internal static void DefineVehicleModel(string name, bool police = false, bool emergency = false, bool bike = false, bool bicycle = false, bool quadBike = false, string make = null)
         {
+            uint hash = Model.HashOf(name ?? string.Empty);
             lock (Model.Declared)
-                Model.Declared[Model.HashOf(name ?? string.Empty)] = new Model.Info
+                Model.Declared[hash] = new Model.Info
                 {
+                    Make = make ?? (Model.Declared.TryGetValue(hash, out var before) ? before.Make : null),
                     IsVehicle = true,
                     IsLawEnforcementVehicle = police,
                     IsEmergencyVehicle = police || emergency,
@@ -62,11 +64,11 @@ namespace Rage
                 };
         }
 
-        /// <summary>Adds a vehicle (declaring its model as a vehicle, police if asked); with no position it stands in front of the player.</summary>
-        internal static Vehicle AddVehicle(string plate, string model, bool police = false, bool stolen = false, float speed = 0f, Vector3? position = null, float heading = 0f, Color? primary = null, Color? secondary = null)
+        /// <summary>Adds a vehicle (declaring its model as a vehicle, police or of a make if asked); with no position it stands in front of the player.</summary>
+        internal static Vehicle AddVehicle(string plate, string model, bool police = false, bool stolen = false, float speed = 0f, Vector3? position = null, float heading = 0f, Color? primary = null, Color? secondary = null, string make = null)
         {
             var m = new Model(model);
-            if (police || !m.IsVehicle) DefineVehicleModel(model, police || m.IsLawEnforcementVehicle, m.IsEmergencyVehicle);
+            if (police || make != null || !m.IsVehicle) DefineVehicleModel(model, police || m.IsLawEnforcementVehicle, m.IsEmergencyVehicle, make: make);
             return new Vehicle(m, position ?? NextSpot(8f), heading)
             {
                 LicensePlate = plate ?? string.Empty,

@@ -11,6 +11,9 @@ namespace Rage
         internal sealed class Info
         {
             public bool IsVehicle, IsLawEnforcementVehicle, IsEmergencyVehicle, IsBike, IsBicycle, IsQuadBike;
+
+            /// <summary>The manufacturer's text label (GET_MAKE_NAME_FROM_VEHICLE_MODEL); null when none.</summary>
+            public string Make;
         }
 
         internal static readonly Dictionary<uint, Info> Declared = new Dictionary<uint, Info>();

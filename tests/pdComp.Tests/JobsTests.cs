@@ -137,13 +137,14 @@ namespace pdComp.Tests
         {
             using (new OnDuty())
             {
-                var car = RageHost.AddVehicle("BOL0 42", "sultan");
+                var car = RageHost.AddVehicle("BOL0 42", "sultan", make: "Karin");
                 LspdfrHost.SetVehicleOwner(car, LspdfrHost.CreatePersona("Owen", "Carr"));
                 PrHost.RunVehicleThroughDispatch(car);
                 var lookup = OnDuty.Page<VehicleLookupPage>();
 
                 OnDuty.ClickAt(lookup, ((List<RectangleF>)OnDuty.Field(lookup, "_listRowHits")).Single());
                 Assert.NotNull(Main.Peds.FindRecordByExactName("Owen Carr"));
+                Assert.Equal("Karin", ((VehicleRecord)OnDuty.Field(lookup, "_detailRecord")).Make);
 
                 OnDuty.ClickToolbar(lookup, "BOLO");
                 Assert.True(Main.VehicleBolos.IsActive("BOL0 42"));
@@ -278,8 +279,8 @@ namespace pdComp.Tests
                 Assert.True(Main.TrafficEnforcement.AlprActive);
                 Assert.True(Main.TrafficEnforcement.RadarActive);
 
-                RageHost.AddVehicle("HOT 123", "sultan", position: patrol.GetOffsetPosition(new Rage.Vector3(0f, 12f, 0f)));
-                Assert.True(OnDuty.RunUntil(() => OnDuty.Notifications.Any(n => n.Contains("HOT 123"))));
+                RageHost.AddVehicle("HOT 123", "sultan", position: patrol.GetOffsetPosition(new Rage.Vector3(0f, 12f, 0f)), make: "Karin");
+                Assert.True(OnDuty.RunUntil(() => OnDuty.Notifications.Any(n => n.Contains("Karin sultan") && n.Contains("HOT 123"))));
                 Assert.True(Main.Vehicles.FindRecordByPlate("HOT 123").IsStolen);
 
                 OnDuty.Click(page, "_radarHit");

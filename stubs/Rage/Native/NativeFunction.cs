@@ -1,8 +1,8 @@
 // Stands in for the game's plug-in host API: NativeFunction, which calls the game's natives by
 // name. It answers the natives pdComp calls, from the state the host set (Host.cs): controls and
-// mouse, the on-screen keyboard, ped headshots, line of sight. Natives that only change game
-// state (controls off, HUD hidden, effects, sounds, tasks) are no-ops; an unknown native
-// returns the default value and is logged once.
+// mouse, the on-screen keyboard, ped headshots, line of sight, a model's make. Natives that only
+// change game state (controls off, HUD hidden, effects, sounds, tasks) are no-ops; an unknown
+// native returns the default value and is logged once.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -51,6 +51,10 @@ namespace Rage.Native
                 case "DISPLAY_ONSCREEN_KEYBOARD": OnscreenKeyboard.Display(Str(a, 1), Str(a, 3)); return null;
                 case "UPDATE_ONSCREEN_KEYBOARD": return OnscreenKeyboard.Update();
                 case "GET_ONSCREEN_KEYBOARD_RESULT": return OnscreenKeyboard.Result;
+
+                case "GET_MAKE_NAME_FROM_VEHICLE_MODEL":
+                    lock (Model.Declared)
+                        return Model.Declared.TryGetValue(System.Convert.ToUInt32(a.ElementAtOrDefault(0) ?? 0u), out var model) ? model.Make ?? string.Empty : string.Empty;
 
                 case "HAS_ENTITY_CLEAR_LOS_TO_ENTITY":
                 {
